@@ -453,7 +453,7 @@ namespace PartSculptor
 
         // `before` is this part's axes before the edit; `skipLocal` names an axis
         // whose control is asynchronously filtering the typed value.
-        private void CommitChange(Vector3 before, string skipLocal)
+        private void CommitChange(Vector3 before, string skipLocal = null)
         {
             if (IsIgnoredPart) return;
             ScaleDebug.Change(part, "axes", "requested", before, Target,

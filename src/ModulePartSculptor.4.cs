@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-using Log = RegisterToolbar.Log;
 
 namespace PartSculptor
 {
@@ -503,7 +502,7 @@ namespace PartSculptor
             }
             catch (Exception e)
             {
-                Log.Warning("Failed to refresh flight resource display: " + e.Message);
+                RegisterToolbar.Log.Warning("Failed to refresh flight resource display: " + e.Message);
             }
         }
 

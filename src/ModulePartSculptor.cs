@@ -281,7 +281,7 @@ namespace PartSculptor
         private static bool ReadB9Vector(ConfigNode node, string prefix, out Vector3 result)
         {
             result = Vector3.zero;
-            float x, y, z;
+            float x, y = 0f, z = 0f;
             bool parsed = float.TryParse(node.GetValue(prefix + "X"), NumberStyles.Float, CultureInfo.InvariantCulture, out x)
                 && float.TryParse(node.GetValue(prefix + "Y"), NumberStyles.Float, CultureInfo.InvariantCulture, out y)
                 && float.TryParse(node.GetValue(prefix + "Z"), NumberStyles.Float, CultureInfo.InvariantCulture, out z);

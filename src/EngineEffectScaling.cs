@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace PartSculptor
+{
+    /// <summary>
+    /// Keeps a part's engine effects sized with its stretch: stock effects (objects with a
+    /// ParticleSystemRenderer) and Waterfall effects (renderers whose shader name holds
+    /// "Waterfall"). Each effect's native local scale is recorded once, and the effect is set to
+    /// it times the stretch's linear size. Engines create effects when they light, so Update looks
+    /// for new ones every EffectRefreshSeconds.
+    /// </summary>
+    internal sealed class EngineEffectScaling
+    {
+        private readonly Part part;
+        private readonly Transform model;
+        private readonly Dictionary<Transform, Vector3> native = new Dictionary<Transform, Vector3>();
+        private Vector3 stretch = Vector3.one;
+        private float nextRefresh;
+
+        internal EngineEffectScaling(Part part, Transform model)
+        {
+            this.part = part;
+            this.model = model;
+        }
+
+        private static bool IsWaterfall(Renderer renderer)
+        {
+            Material material = renderer.sharedMaterial;
+            return material != null && material.shader != null
+                && material.shader.name.IndexOf("Waterfall", StringComparison.OrdinalIgnoreCase) >= 0;
+        }
+
+        /// <summary>
+        /// Records the effects not seen before. Effects inside the model already follow its stretch
+        /// and are left to it.
+        /// </summary>
+        private void Discover()
+        {
+            if (part == null) return;
+            foreach (Renderer renderer in part.GetComponentsInChildren<Renderer>(true))
+            {
+                if (renderer == null || (model != null && renderer.transform.IsChildOf(model))) continue;
+                bool stock = renderer is ParticleSystemRenderer;
+                if (!(stock && Settings.ScaleEngineEffects) && !(IsWaterfall(renderer) && Settings.ScaleWaterfallEffects)) continue;
+                if (!native.ContainsKey(renderer.transform)) native[renderer.transform] = renderer.transform.localScale;
+            }
+        }
+
+        private static float Linear(Vector3 axes)
+        {
+            return (float)Math.Pow(Math.Max(1e-12, (double)axes.x * axes.y * axes.z), 1.0 / 3.0);
+        }
+
+        internal void Apply(Vector3 stretch)
+        {
+            this.stretch = stretch;
+            Discover();
+            float linear = Linear(stretch);
+            foreach (KeyValuePair<Transform, Vector3> effect in native)
+            {
+                if (effect.Key == null) continue;
+                Vector3 before = effect.Key.localScale;
+                effect.Key.localScale = effect.Value * linear;
+                ScaleDebug.Change(part, "effects", effect.Key.name + ".localScale", before, effect.Key.localScale);
+            }
+        }
+
+        internal void Update()
+        {
+            if (Time.realtimeSinceStartup < nextRefresh) return;
+            nextRefresh = Time.realtimeSinceStartup + Settings.EffectRefreshSeconds;
+            int known = native.Count;
+            Discover();
+            if (native.Count != known) Apply(stretch);
+        }
+
+        internal void AppendReport(List<ScaledValue> values)
+        {
+            foreach (KeyValuePair<Transform, Vector3> effect in native)
+                if (effect.Key != null)
+                    values.Add(new ScaledValue("Engine effects", effect.Key.name + " scale", effect.Value, effect.Key.localScale, "local scale"));
+        }
+    }
+}
