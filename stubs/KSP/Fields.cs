@@ -18,7 +18,7 @@ public enum UI_Scene { None = 0, Flight = 1, Editor = 2, All = 3 }
 [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
 public class KSPField : Attribute
 {
-    public bool isPersistant, guiActive, guiActiveEditor = true;
+    public bool isPersistant, guiActive, guiActiveEditor;
     public string guiName = "", guiUnits = "", guiFormat = "", groupName = "", groupDisplayName = "";
     public bool groupStartCollapsed, advancedTweakable;
 }

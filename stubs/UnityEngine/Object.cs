@@ -106,6 +106,9 @@ namespace UnityEngine
     /// <summary>Copies a GameObject hierarchy as Unity's serializer does.</summary>
     internal static class Cloner
     {
+        /// <summary>A value Unity does not serialize: the copy keeps its own.</summary>
+        private static readonly object Skip = new object();
+
         internal static GameObject CloneHierarchy(GameObject source)
         {
             Dictionary<Object, Object> map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
@@ -169,7 +172,8 @@ namespace UnityEngine
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (!Serialized(f)) continue;
-                    f.SetValue(to, CopyValue(f.GetValue(from), f.FieldType, map, 0));
+                    object value = CopyValue(f.GetValue(from), f.FieldType, map, 0);
+                    if (value != Skip) f.SetValue(to, value);
                 }
             }
         }
@@ -184,34 +188,32 @@ namespace UnityEngine
                 return map.TryGetValue((Object)value, out mapped) ? mapped : value;
             }
             if (type.IsPrimitive || type.IsEnum || value is string || value is decimal) return value;
-            if (depth > 8) return value;
-            if (type.IsValueType)
+            if (type.Namespace == "UnityEngine" && type.IsValueType) return value;
+            if (depth > 8) return Skip;
+            if (type.IsArray || (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)))
             {
-                if (type.Namespace == "UnityEngine" || type.IsGenericType) return value;
-                object boxed = value;
-                foreach (FieldInfo f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                    if (Serialized(f)) f.SetValue(boxed, CopyValue(f.GetValue(value), f.FieldType, map, depth + 1));
-                return boxed;
-            }
-            if (type.IsArray)
-            {
-                Array array = (Array)value;
-                Array result = Array.CreateInstance(type.GetElementType(), array.Length);
-                for (int i = 0; i < array.Length; i++) result.SetValue(CopyValue(array.GetValue(i), type.GetElementType(), map, depth + 1), i);
+                Type element = type.IsArray ? type.GetElementType() : type.GetGenericArguments()[0];
+                IList list = (IList)value;
+                IList result = type.IsArray ? Array.CreateInstance(element, list.Count) : (IList)Activator.CreateInstance(type);
+                for (int i = 0; i < list.Count; i++)
+                {
+                    object item = CopyValue(list[i], element, map, depth + 1);
+                    if (item == Skip) return Skip;
+                    if (type.IsArray) result[i] = item; else result.Add(item);
+                }
                 return result;
             }
-            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
-            {
-                IList list = (IList)value, result = (IList)Activator.CreateInstance(type);
-                foreach (object item in list) result.Add(CopyValue(item, type.GetGenericArguments()[0], map, depth + 1));
-                return result;
-            }
-            if (!type.IsSerializable) return value;
-            // A [Serializable] class is copied member by member, so the copy shares nothing.
+            // Other than these, Unity copies only [Serializable] types of the game's own, member
+            // by member, so the copy shares nothing.
+            if (!type.IsSerializable || type.IsGenericType || type.Assembly == typeof(object).Assembly) return Skip;
             object copy = Activator.CreateInstance(type, true);
             for (Type t = type; t != null && t != typeof(object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (Serialized(f)) f.SetValue(copy, CopyValue(f.GetValue(value), f.FieldType, map, depth + 1));
+                {
+                    if (!Serialized(f)) continue;
+                    object member = CopyValue(f.GetValue(value), f.FieldType, map, depth + 1);
+                    if (member != Skip) f.SetValue(copy, member);
+                }
             return copy;
         }
     }

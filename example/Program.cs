@@ -1,0 +1,94 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using StandIn;
+using UnityEngine;
+
+/// <summary>
+/// Does the game's part on the stand-in host: starts the game, places the part in the editor,
+/// sets Scale X/Y/Z in its PAW, then saves the craft and loads it in flight, printing what a
+/// player reads at each step.
+/// Usage: dotnet run --project example -- [part.cfg] [x y z]
+/// </summary>
+internal static class Program
+{
+    private static int Main(string[] args)
+    {
+        string here = FindCheckout();
+        string partFile = args.Length == 1 || args.Length == 4 ? args[0] : Path.Combine(here, "example", "fuelTank.cfg");
+        float[] axes = args.Length >= 3
+            ? args.Skip(args.Length - 3).Select(a => float.Parse(a, CultureInfo.InvariantCulture)).ToArray()
+            : new[] { 2f, 1f, 1f };
+
+        // A scratch copy of the shipped GameData, so a run writes no file of the checkout.
+        string game = Path.Combine(Path.GetTempPath(), "PartSculptor-example-" + Guid.NewGuid().ToString("N"));
+        CopyFolder(Path.Combine(here, "GameData"), Path.Combine(game, "GameData"));
+        // Installed as the game has it: the plug-in DLL in GameData/PartSculptor/Plugins.
+        Directory.CreateDirectory(Path.Combine(game, "GameData", "PartSculptor", "Plugins"));
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "PartSculptor.dll"), Path.Combine(game, "GameData", "PartSculptor", "Plugins", "PartSculptor.dll"));
+        Host.Root = game;
+        Host.LoadConfig(Path.Combine(here, "example", "Resources.cfg"));
+
+        Host.LoadScene(GameScenes.MAINMENU);
+        Host.Frame();
+        AvailablePart info = Host.LoadPart(partFile);
+
+        Host.LoadScene(GameScenes.EDITOR);
+        Part part = Host.AddPart(info);
+        Host.Frame(2);
+        Host.Select(part);
+        PartModule sculptor = part.Modules["ModulePartSculptor"];
+        Host.SetField(sculptor, "scaleX", axes[0]);
+        Host.SetField(sculptor, "scaleY", axes[1]);
+        Host.SetField(sculptor, "scaleZ", axes[2]);
+        Host.Frame(5);
+        Console.WriteLine("== Editor: " + info.title + " stretched to " + string.Join(" x ", axes.Select(a => a.ToString(CultureInfo.InvariantCulture))));
+        Print(part);
+
+        ConfigNode craft = Host.SaveShip();
+        Part loaded = Host.LoadShip(craft, GameScenes.FLIGHT)[0];
+        Host.Frame(5);
+        Host.Select(loaded);
+        Console.WriteLine("== Flight: the saved craft loaded");
+        Print(loaded);
+
+        Directory.Delete(game, true);
+        return 0;
+    }
+
+    private static void Print(Part part)
+    {
+        Console.WriteLine("-- PAW");
+        Console.Write(Host.PAW(part));
+        Console.WriteLine("-- Model scale: " + part.transform.Find("model").localScale.ToString("0.###"));
+        foreach (AttachNode node in part.attachNodes.Concat(new[] { part.srfAttachNode }).Where(n => n != null))
+            Console.WriteLine("-- Node " + node.id + ": position " + node.position.ToString("0.###") + ", size " + node.size);
+        foreach (PartResource resource in part.Resources)
+            Console.WriteLine("-- Resource " + resource.resourceName + ": " + Number(resource.amount) + " / " + Number(resource.maxAmount));
+        float mass = 0f, cost = 0f;
+        foreach (PartModule module in part.Modules)
+        {
+            if (module is IPartMassModifier) mass += ((IPartMassModifier)module).GetModuleMass(part.mass, ModifierStagingSituation.CURRENT);
+            if (module is IPartCostModifier) cost += ((IPartCostModifier)module).GetModuleCost(part.partInfo.cost, ModifierStagingSituation.CURRENT);
+        }
+        Console.WriteLine("-- GetModuleMass: " + Number(mass) + " (dry mass " + Number(part.mass + mass) + " t)");
+        Console.WriteLine("-- GetModuleCost: " + Number(cost) + " (cost " + Number(part.partInfo.cost + cost) + ")");
+    }
+
+    private static string Number(double value) { return value.ToString("0.####", CultureInfo.InvariantCulture); }
+
+    private static string FindCheckout()
+    {
+        for (DirectoryInfo dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+            if (Directory.Exists(Path.Combine(dir.FullName, "GameData", "PartSculptor"))) return dir.FullName;
+        throw new DirectoryNotFoundException("GameData/PartSculptor not found above " + AppContext.BaseDirectory);
+    }
+
+    private static void CopyFolder(string from, string to)
+    {
+        Directory.CreateDirectory(to);
+        foreach (string file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+        foreach (string dir in Directory.GetDirectories(from)) CopyFolder(dir, Path.Combine(to, Path.GetFileName(dir)));
+    }
+}

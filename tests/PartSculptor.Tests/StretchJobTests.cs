@@ -1,0 +1,86 @@
+using System.Linq;
+using PartSculptor;
+using StandIn;
+using ToolbarControl_NS;
+using UnityEngine;
+using Xunit;
+
+/// <summary>The start and the main jobs, driven as the example drives them: J1-J4 and J17.</summary>
+public class StretchJobTests
+{
+    [Fact]
+    public void StartRegistersWithTheToolbarAndReadsBothSettingsFiles()
+    {
+        Game.Install("maxScale = 5");
+        System.IO.File.WriteAllText(System.IO.Path.Combine(Game.PluginData, "UserSettings.cfg"),
+            "PARTSCULPTOR_USER_SETTINGS\n{\n\tlockProportionsDefault = True\n}\n");
+        Game.MainMenu();
+        Part part = Game.Place();
+        Assert.True(ToolbarControl.registered.ContainsKey("PartSculptor_NS"));
+        Assert.NotNull(RegisterToolbar.Log);
+        Assert.Equal(5f, Settings.MaxScale);
+        Assert.Equal("On", Game.PawValue(part, "Lock proportions"));
+    }
+
+    [Fact]
+    public void StretchingAnAxisScalesTheModelMovesNodesAndNeighbours()
+    {
+        Game.Start();
+        Part tank = Game.Place();
+        Part below = Host.AddPart(tank.partInfo, tank, "bottom", "top");
+        Host.Frame(2);
+        Game.Stretch(tank, 2f, 1.5f, 1f);
+        Assert.Equal(new Vector3(2f, 1.5f, 1f), tank.transform.Find("model").localScale);
+        Assert.Equal(new Vector3(1.25f, 0f, 0f), tank.srfAttachNode.position);
+        Assert.Equal(-1.40625f, tank.FindAttachNode("bottom").position.y, 4);
+        // The part below still meets the stretched bottom node.
+        Assert.Equal(-1.40625f - 0.9375f, below.transform.position.y, 4);
+        Assert.Equal("3x", Game.PawValue(tank, "Volume multiplier"));
+        Assert.Equal("LiquidFuel 540, Oxidizer 660", Game.PawValue(tank, "Tank capacity"));
+    }
+
+    [Fact]
+    public void DryMassAndCostFollowTheVolume()
+    {
+        Game.Start();
+        Part tank = Game.Place();
+        Game.Stretch(tank, 2f, 2f, 1f);
+        ModulePartSculptor sculptor = tank.Sculptor();
+        // Dry mass 0.25 t and dry cost 500 - (180 * 0.8 + 220 * 0.18) = 316.4, both times 4.
+        Assert.Equal(0.75f, sculptor.GetModuleMass(tank.mass, ModifierStagingSituation.CURRENT), 4);
+        Assert.Equal(316.4f * 4f - 500f, sculptor.GetModuleCost(tank.partInfo.cost, ModifierStagingSituation.CURRENT), 2);
+        Assert.Equal("1 t", Game.PawValue(tank, "Dry mass"));
+        Assert.Equal("1,266 funds", Game.PawValue(tank, "Dry cost"));
+    }
+
+    [Fact]
+    public void ResourcesKeepTheirFillFractionAsCapacityScales()
+    {
+        Game.Start();
+        Part tank = Game.Place();
+        tank.Resources.Get("LiquidFuel").amount = 45;
+        Game.Stretch(tank, 1f, 3f, 1f);
+        PartResource fuel = tank.Resources.Get("LiquidFuel");
+        Assert.Equal(540, fuel.maxAmount, 3);
+        Assert.Equal(135, fuel.amount, 3);
+        Assert.Equal(660, tank.Resources.Get("Oxidizer").maxAmount, 3);
+    }
+
+    [Fact]
+    public void AStretchedCraftLoadsInFlightWithItsValues()
+    {
+        Game.Start();
+        Part tank = Game.Place();
+        Game.Stretch(tank, 2f, 1f, 0.5f);
+        tank.Resources.Get("Oxidizer").amount = 100;
+        Part loaded = Host.LoadShip(Host.SaveShip(), GameScenes.FLIGHT).Single();
+        Host.Frame(5);
+        ModulePartSculptor sculptor = loaded.Sculptor();
+        Assert.Equal(new Vector3(2f, 1f, 0.5f), new Vector3(sculptor.scaleX, sculptor.scaleY, sculptor.scaleZ));
+        Assert.Equal(new Vector3(2f, 1f, 0.5f), loaded.transform.Find("model").localScale);
+        Assert.Equal(new Vector3(1.25f, 0f, 0f), loaded.srfAttachNode.position);
+        Assert.Equal(180, loaded.Resources.Get("LiquidFuel").maxAmount, 3);
+        Assert.Equal(100, loaded.Resources.Get("Oxidizer").amount, 3);
+        Assert.Equal(0.25f, sculptor.GetModuleMass(loaded.mass, ModifierStagingSituation.CURRENT) + loaded.mass, 4);
+    }
+}
