@@ -15,7 +15,7 @@ using UnityEngine.EventSystems;
 
 namespace StandIn
 {
-    public static class Host
+    public static partial class Host
     {
         private static readonly Dictionary<string, AvailablePart> library = new Dictionary<string, AvailablePart>();
         private static readonly HashSet<Type> onceCreated = new HashSet<Type>();
