@@ -267,6 +267,7 @@ namespace StandIn
                     GameObject editor = new GameObject("EditorLogic");
                     EditorLogic.fetch = editor.AddComponent<EditorLogic>();
                     EditorLogic.fetch.editorCamera = camera;
+                    EditorLogic.fetch.toolsUI = EditorToolsRow();
                     EditorDriver.fetch = editor.AddComponent<EditorDriver>();
                     if (EditorDriver.editorFacility == EditorFacility.SPH) EditorDriver.fetch.sphCamera = cameraObject.AddComponent<SPHCamera>();
                     else EditorDriver.fetch.vabCamera = cameraObject.AddComponent<VABCamera>();
