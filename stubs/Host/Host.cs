@@ -381,6 +381,10 @@ namespace StandIn
                 AttachNode cn = childNode == "srfAttach" ? part.srfAttachNode : part.FindAttachNode(childNode);
                 if (cn == null) throw new ArgumentException("No node " + childNode + " on " + part.name);
                 part.transform.rotation = parent.transform.rotation;
+                // A stack node is turned to point against the parent's node, as the editor snaps it.
+                if (cn != part.srfAttachNode)
+                    part.transform.rotation = Quaternion.FromToRotation(part.transform.TransformDirection(cn.orientation),
+                        -parent.transform.TransformDirection(pn.orientation)) * part.transform.rotation;
                 part.transform.position += parent.transform.TransformPoint(pn.position) - part.transform.TransformPoint(cn.position);
                 Join(part, parent, pn, cn);
             }
