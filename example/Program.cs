@@ -39,11 +39,17 @@ internal static class Program
         Host.Frame(2);
         Host.Select(part);
         PartModule sculptor = part.Modules["ModulePartSculptor"];
-        Host.SetField(sculptor, "scaleX", axes[0]);
-        Host.SetField(sculptor, "scaleY", axes[1]);
-        Host.SetField(sculptor, "scaleZ", axes[2]);
+        string result = " stretched to " + string.Join(" x ", axes.Select(a => a.ToString(CultureInfo.InvariantCulture)));
+        try
+        {
+            Host.SetField(sculptor, "scaleX", axes[0]);
+            Host.SetField(sculptor, "scaleY", axes[1]);
+            Host.SetField(sculptor, "scaleZ", axes[2]);
+        }
+        // A part PartSculptor leaves alone, such as an EVA kerbal, shows no Scale controls.
+        catch (InvalidOperationException ex) { result = ": " + ex.Message; }
         Host.Frame(5);
-        Console.WriteLine("== Editor: " + info.title + " stretched to " + string.Join(" x ", axes.Select(a => a.ToString(CultureInfo.InvariantCulture))));
+        Console.WriteLine("== Editor: " + info.title + result);
         Print(part);
 
         ConfigNode craft = Host.SaveShip();
@@ -64,6 +70,8 @@ internal static class Program
         Console.WriteLine("-- Model scale: " + part.transform.Find("model").localScale.ToString("0.###"));
         foreach (AttachNode node in part.attachNodes.Concat(new[] { part.srfAttachNode }).Where(n => n != null))
             Console.WriteLine("-- Node " + node.id + ": position " + node.position.ToString("0.###") + ", size " + node.size);
+        foreach (PartModule module in part.Modules.Where(m => m.moduleName != "ModulePartSculptor" && m.Fields.Count > 0))
+            Console.WriteLine("-- " + module.moduleName + ": " + string.Join(", ", module.Fields.Select(f => f.name + " = " + Convert.ToString(f.GetValue(module), CultureInfo.InvariantCulture))));
         foreach (PartResource resource in part.Resources)
             Console.WriteLine("-- Resource " + resource.resourceName + ": " + Number(resource.amount) + " / " + Number(resource.maxAmount));
         float mass = 0f, cost = 0f;

@@ -34,14 +34,14 @@ namespace PartSculptor
 
         /// <summary>
         /// Records the effects not seen before. Effects inside the model already follow its stretch
-        /// and are left to it.
+        /// and are left to it, and those of attached parts to their own part.
         /// </summary>
         private void Discover()
         {
             if (part == null) return;
             foreach (Renderer renderer in part.GetComponentsInChildren<Renderer>(true))
             {
-                if (renderer == null || (model != null && renderer.transform.IsChildOf(model))) continue;
+                if (renderer == null || (model != null && renderer.transform.IsChildOf(model)) || renderer.GetComponentInParent<Part>() != part) continue;
                 bool stock = renderer is ParticleSystemRenderer;
                 if (!(stock && Settings.ScaleEngineEffects) && !(IsWaterfall(renderer) && Settings.ScaleWaterfallEffects)) continue;
                 if (!native.ContainsKey(renderer.transform)) native[renderer.transform] = renderer.transform.localScale;
