@@ -7,8 +7,8 @@ using UnityEngine;
 
 /// <summary>
 /// Does the game's part on the stand-in host: starts the game, places the part in the editor,
-/// sets Scale X/Y/Z in its PAW, then saves the craft and loads it in flight, printing what a
-/// player reads at each step.
+/// sets Scale X/Y/Z in its PAW, makes the PAW edits the part file names, then saves the craft and
+/// loads it in flight, printing what a player reads at each step.
 /// Usage: dotnet run --project example -- [part.cfg] [x y z]
 /// </summary>
 internal static class Program
@@ -45,6 +45,16 @@ internal static class Program
         Host.Frame(5);
         Console.WriteLine("== Editor: " + info.title + " stretched to " + string.Join(" x ", axes.Select(a => a.ToString(CultureInfo.InvariantCulture))));
         Print(part);
+        // The part file may name PAW edits a player makes next (an EXAMPLE node): "set = label:
+        // value" for a field, "click = label" for a button. The part is printed after each.
+        ConfigNode steps = ConfigNode.Load(partFile).GetNode("EXAMPLE") ?? new ConfigNode("EXAMPLE");
+        foreach (ConfigNode.Value step in steps.values)
+        {
+            PawEdit(part, step.name, step.value);
+            Host.Frame(5);
+            Console.WriteLine("== Editor: " + step.name + " " + step.value);
+            Print(part);
+        }
 
         ConfigNode craft = Host.SaveShip();
         Part loaded = Host.LoadShip(craft, GameScenes.FLIGHT)[0];
@@ -74,6 +84,23 @@ internal static class Program
         }
         Console.WriteLine("-- GetModuleMass: " + Number(mass) + " (dry mass " + Number(part.mass + mass) + " t)");
         Console.WriteLine("-- GetModuleCost: " + Number(cost) + " (cost " + Number(part.partInfo.cost + cost) + ")");
+    }
+
+    /// <summary>Sets the shown PAW field, or clicks the shown PAW button, that has that label.</summary>
+    private static void PawEdit(Part part, string kind, string text)
+    {
+        int colon = text.IndexOf(':');
+        string label = kind == "set" && colon > 0 ? text.Substring(0, colon).Trim() : text.Trim();
+        foreach (PartModule module in part.Modules)
+        {
+            if (kind == "set")
+                foreach (BaseField field in module.Fields)
+                    if (field.guiActiveEditor && field.guiName == label) { Host.SetField(module, field.name, text.Substring(colon + 1).Trim()); return; }
+            if (kind == "click")
+                foreach (BaseEvent e in module.Events)
+                    if (e.guiActiveEditor && e.guiName == label) { Host.ClickEvent(module, e.name); return; }
+        }
+        throw new ArgumentException("No PAW control " + text + " to " + kind);
     }
 
     private static string Number(double value) { return value.ToString("0.####", CultureInfo.InvariantCulture); }

@@ -35,11 +35,11 @@ namespace PartSculptor
             const ModifierStagingSituation cs = ModifierStagingSituation.DEFAULT;
             double m = ScaledDryMassTarget(nativeMass, cs);
             float otherMass = OtherMassAdjustments(nativeMass, cs);
-            m += otherMass + B9ExtraMass(nativeMass, cs);
+            m += otherMass + B9ExtraMass(nativeMass, cs) + FuelSwitchExtraMass(nativeMass, cs);
             // The TweakScale adjustment is scaled with the native cost by the cost exponent
-            // (default 3). The other and B9 costs are added unscaled.
+            // (default 3). The other, B9 and fuel switch costs are added unscaled.
             double c = (nativeCost + TweakScaleCostAdjustment(nativeCost, cs)) * ExponentFactor(exponentScaler != null ? exponentScaler.CostExponent : 3d);
-            c += OtherCostAdjustments(nativeCost, cs) + B9ExtraCost(nativeCost, cs);
+            c += OtherCostAdjustments(nativeCost, cs) + B9ExtraCost(nativeCost, cs) + FuelSwitchExtraCost(nativeCost, cs);
             if (ScaleDebug.Enabled)
             {
                 ScaleDebug.Computed(this, part, "mass", "display dry mass", m, "native=" + ScaleDebug.Format(nativeMass) + "; other modifiers=" + ScaleDebug.Format(otherMass));

@@ -1,0 +1,81 @@
+using StandIn;
+using UnityEngine;
+using Xunit;
+
+/// <summary>The jobs with other mods, driven through their example parts: J19-J22.</summary>
+public class OtherModJobTests
+{
+    [Fact]
+    public void TweakScaleFactorCombinesWithTheStretch()
+    {
+        Game.Start();
+        Part tank = Game.Place("tweakScaleTank.cfg");
+        Game.Stretch(tank, 2f, 1f, 1f);
+        Host.SetField(tank.Modules["TweakScale"], "currentScaleFactor", 1.5f);
+        // OnPartScaleChanged applies the combined scale at once, before another frame.
+        Assert.Equal(new Vector3(3f, 1.5f, 1.5f), tank.transform.Find("model").localScale);
+        Assert.Equal(0.9375f * 1.5f, tank.FindAttachNode("top").position.y, 4);
+        Assert.Equal(180 * 2 * 3.375, tank.Resources.Get("LiquidFuel").maxAmount, 3);
+        Assert.Equal(0.25f * 2f * 3.375f, tank.ModifiedMass(), 4);
+    }
+
+    [Fact]
+    public void B9VolumeCapacitiesNodesAndMassFollowTheStretchAndSubtypes()
+    {
+        Game.Start();
+        Part tank = Game.Place("b9Tank.cfg");
+        ModuleB9PartSwitch fuel = (ModuleB9PartSwitch)tank.Modules[0], length = (ModuleB9PartSwitch)tank.Modules[1];
+        tank.Resources.Get("LiquidFuel").amount = 90;
+        Game.Stretch(tank, 1f, 2f, 1f);
+        Assert.Equal("800", Game.PawValue(tank, "Tank volume"));
+        Assert.Equal(360, tank.Resources.Get("LiquidFuel").maxAmount, 3);
+        Assert.Equal(180, tank.Resources.Get("LiquidFuel").amount, 3);
+        Assert.Equal(440, tank.Resources.Get("Oxidizer").maxAmount, 3);
+        Host.SetField(fuel, "currentSubtypeName", "LiquidFuel");
+        Host.Frame(3);
+        Assert.Equal(800, tank.Resources.Get("LiquidFuel").maxAmount, 3);
+        Assert.False(tank.Resources.Contains("Oxidizer"));
+        // Long adds 200 units to the fuel switcher and moves the bottom node, both stretched.
+        Host.SetField(length, "currentSubtypeName", "Long");
+        Host.Frame(3);
+        Assert.Equal(1200, tank.Resources.Get("LiquidFuel").maxAmount, 3);
+        Assert.Equal(-1.40625f * 2f, tank.FindAttachNode("bottom").position.y, 4);
+        // Dry mass 0.25 t, tank 600 x 0.0001 t and Long's 0.1 t, all doubled.
+        Assert.Equal((0.25f + 0.06f + 0.1f) * 2f, tank.ModifiedMass(), 4);
+    }
+
+    [Fact]
+    public void ModularFuelTankVolumeFollowsTheStretch()
+    {
+        Game.Start();
+        Part tank = Game.Place("mftTank.cfg");
+        tank.Resources.Get("Oxidizer").amount = 110;
+        Game.Stretch(tank, 2f, 1f, 1f);
+        ModuleFuelTanks mft = tank.FindModuleImplementing<ModuleFuelTanks>();
+        Assert.Equal(800, mft.volume, 3);
+        Assert.Equal(1000, mft.totalVolume, 3);
+        Assert.Equal("800 L", Game.PawValue(tank, "Volume"));
+        Assert.Equal(360, tank.Resources.Get("LiquidFuel").maxAmount, 3);
+        Assert.Equal(220, tank.Resources.Get("Oxidizer").amount, 3);
+    }
+
+    [Theory]
+    [InlineData("fsTank.cfg", "MonoPropellant", 400, 0.05f)]
+    [InlineData("ifsTank.cfg", "LiquidFuel", 800, 0.02f)]
+    public void FuelSwitchIsSeenAndResourcesRebased(string file, string resource, double capacity, float tankMass)
+    {
+        Game.Start();
+        Part tank = Game.Place(file);
+        Game.Stretch(tank, 2f, 1f, 1f);
+        Host.ClickEvent(tank.Modules[0], "NextTankSetup");
+        Host.Frame(3);
+        // The new setup's authored capacity and its tank mass, doubled with the stretch.
+        Assert.Equal(1, tank.Resources.Count);
+        Assert.Equal(capacity, tank.Resources.Get(resource).maxAmount, 3);
+        Assert.Equal((0.25f + tankMass) * 2f, tank.ModifiedMass(), 4);
+        Host.ClickEvent(tank.Modules[0], "NextTankSetup");
+        Host.Frame(3);
+        Assert.Equal(360, tank.Resources.Get("LiquidFuel").maxAmount, 3);
+        Assert.Equal(440, tank.Resources.Get("Oxidizer").maxAmount, 3);
+    }
+}
