@@ -38,7 +38,8 @@ public class HighLogic : MonoBehaviour
     public static bool LoadedSceneIsEditor { get { return LoadedScene == GameScenes.EDITOR; } }
     public static bool LoadedSceneIsFlight { get { return LoadedScene == GameScenes.FLIGHT; } }
     public static Game CurrentGame { get; set; }
-    public static GUISkin Skin { get; set; }
+    /// <summary>KSP's own IMGUI skin, which the game has loaded before any scene.</summary>
+    public static GUISkin Skin { get; set; } = new GUISkin { name = "KSP window" };
 }
 
 public static class KSPUtil

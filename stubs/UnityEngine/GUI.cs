@@ -1,6 +1,8 @@
 // Stand-in for Unity's immediate-mode GUI (GUI, GUILayout, GUIStyle, GUISkin, Event, GUIUtility).
 // Nothing is drawn: each control is written as a line of text (GuiRecorder), and a click or typed
-// text queued by StandIn.Host is handed to the control with that caption or after that label.
+// text queued by StandIn.Host is handed to the control with that caption (or the first such after
+// a named label or window title) or after that label. A vertical group inside a horizontal row is
+// a column, written as lines of its own.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -143,6 +145,10 @@ namespace UnityEngine
         private static readonly List<string> row = new List<string>();
         private static int horizontal;
         internal static string PendingClick;
+        // A click may wait for a label or window title: then only a control drawn after it counts.
+        internal static string PendingClickAfter;
+        private static bool clickAfterSeen;
+        private static EventType passType;
         internal static string PendingTypeLabel, PendingTypeText;
         private static string lastLabel;
         internal static string LastScreen = "";
@@ -155,13 +161,17 @@ namespace UnityEngine
         internal static void BeginPass(EventType type, Vector2 mouse)
         {
             Event.current = new Event { type = type, mousePosition = mouse, button = 0 };
-            Lines.Clear(); row.Clear(); horizontal = 0; lastLabel = null;
+            passType = type;
+            Lines.Clear(); row.Clear(); horizontal = 0; lastLabel = null; suspended.Clear();
+            clickAfterSeen = PendingClickAfter == null;
             cursorX = 0f; cursorY = 0f; rowWidth = Screen.width;
         }
 
         internal static string EndPass()
         {
             FlushRow();
+            // Like the click itself, the label it waits for lasts one frame; Repaint ends it.
+            if (passType == EventType.Repaint) PendingClickAfter = null;
             LastScreen = string.Join("\n", Lines);
             return LastScreen;
         }
@@ -187,6 +197,7 @@ namespace UnityEngine
         {
             if (string.IsNullOrEmpty(text)) return;
             lastLabel = text;
+            Seen(text);
             Add(text, rect);
         }
 
@@ -194,11 +205,29 @@ namespace UnityEngine
         {
             FlushRow();
             Lines.Add("=== " + title + " ===");
+            Seen(title);
             cursorY = 20f; rowWidth = rect.width;
         }
 
         internal static void BeginHorizontal() { if (horizontal++ == 0) { row.Clear(); cursorX = 4f; } }
         internal static void EndHorizontal() { if (horizontal > 0 && --horizontal == 0) { FlushRow(); cursorY += LineHeight; } }
+        // A vertical group inside a horizontal one is a column: its controls go on their own lines,
+        // and the row goes on after it.
+        private static readonly Stack<int> suspended = new Stack<int>();
+        internal static void BeginVertical() { suspended.Push(horizontal); if (horizontal > 0) { FlushRow(); horizontal = 0; } }
+        internal static void EndVertical()
+        {
+            if (suspended.Count == 0) return;
+            FlushRow();
+            horizontal = suspended.Pop();
+            if (horizontal > 0) cursorX = 4f;
+        }
+
+        private static void Seen(string text)
+        {
+            if (PendingClickAfter != null && string.Equals(text.Trim(), PendingClickAfter, StringComparison.Ordinal)) clickAfterSeen = true;
+        }
+
         private static void FlushRow()
         {
             if (row.Count > 0) Lines.Add(string.Join("  ", row));
@@ -208,9 +237,9 @@ namespace UnityEngine
         /// <summary>True once, in the MouseUp pass, for the first control with the queued caption.</summary>
         internal static bool Clicked(string caption)
         {
-            if (PendingClick == null || caption == null || Event.current.type != EventType.MouseUp) return false;
+            if (PendingClick == null || caption == null || Event.current.type != EventType.MouseUp || !clickAfterSeen) return false;
             if (!string.Equals(PendingClick, caption.Trim(), StringComparison.Ordinal)) return false;
-            PendingClick = null;
+            PendingClick = null; PendingClickAfter = null;
             return true;
         }
 
@@ -367,9 +396,9 @@ namespace UnityEngine
         public static void BeginHorizontal(params GUILayoutOption[] options) { GuiRecorder.BeginHorizontal(); }
         public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { GuiRecorder.BeginHorizontal(); }
         public static void EndHorizontal() { GuiRecorder.EndHorizontal(); }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
+        public static void BeginVertical(params GUILayoutOption[] options) { GuiRecorder.BeginVertical(); }
+        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { GuiRecorder.BeginVertical(); }
+        public static void EndVertical() { GuiRecorder.EndVertical(); }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) { return scrollPosition; }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options)
         { return scrollPosition; }
@@ -392,9 +421,9 @@ namespace UnityEngine
 
         public class VerticalScope : IDisposable
         {
-            public VerticalScope(params GUILayoutOption[] options) { }
-            public VerticalScope(GUIStyle style, params GUILayoutOption[] options) { }
-            public void Dispose() { }
+            public VerticalScope(params GUILayoutOption[] options) { GuiRecorder.BeginVertical(); }
+            public VerticalScope(GUIStyle style, params GUILayoutOption[] options) { GuiRecorder.BeginVertical(); }
+            public void Dispose() { GuiRecorder.EndVertical(); }
         }
     }
 }
