@@ -373,8 +373,7 @@ namespace PartSculptor
         }
         /// <summary>
         /// Records the current node state as the baseline that Apply transforms from. Calling this
-        /// while nodes are morphed would make the morphed state the new baseline. The surface
-        /// node's size is left at 0.
+        /// while nodes are morphed would make the morphed state the new baseline.
         /// </summary>
         internal void RebaseNodes()
         {
@@ -385,7 +384,7 @@ namespace PartSculptor
                 if (n == null) continue;
                 nodes[n] = new NodeRecord { position = n.position, originalPosition = n.originalPosition, orientation = n.orientation, size = n.size };
             }
-            if (part.srfAttachNode != null) { AttachNode n = part.srfAttachNode; nodes[n] = new NodeRecord { position = n.position, originalPosition = n.originalPosition, orientation = n.orientation }; }
+            if (part.srfAttachNode != null) { AttachNode n = part.srfAttachNode; nodes[n] = new NodeRecord { position = n.position, originalPosition = n.originalPosition, orientation = n.orientation, size = n.size }; }
         }
         /// <summary>
         /// A node belongs to an end face when its orientation lies mostly along y (|y|/length ≥

@@ -74,6 +74,8 @@ public class FaceMorphJobTests
         // A shear keeps the volume, so mass and capacity stay.
         Assert.Equal("1x", Game.PawValue(tank, "Volume multiplier"));
         Assert.Equal(180, tank.Resources.Get("LiquidFuel").maxAmount, 3);
+        // The side node keeps its size through the morph.
+        Assert.Equal(1, tank.srfAttachNode.size);
 
         Host.ClickEvent(tank.Sculptor(), "ResetFaceMorph");
         Host.Frame(2);
