@@ -67,13 +67,7 @@ public class ConfigNode
 
     public bool SetValue(string name, object newValue, bool createIfNotFound = false) { return SetValue(name, Text(newValue), createIfNotFound); }
 
-    public void RemoveValue(string name)
-    {
-        int i = values.items.FindIndex(v => v.name == name);
-        if (i >= 0) values.items.RemoveAt(i);
-    }
 
-    public void RemoveValues(string name) { values.items.RemoveAll(v => v.name == name); }
 
     private static string Text(object value)
     {
@@ -107,11 +101,6 @@ public class ConfigNode
         return node;
     }
 
-    public void RemoveNode(string name)
-    {
-        int i = nodes.items.FindIndex(n => n.name == name);
-        if (i >= 0) nodes.items.RemoveAt(i);
-    }
 
     public void RemoveNodes(string name) { nodes.items.RemoveAll(n => n.name == name); }
 

@@ -41,7 +41,6 @@ public class AttachNode
     public int size = 1;
     public NodeType nodeType = NodeType.Stack;
     public Part owner, attachedPart;
-    public uint attachedPartId;
     public float radius = 0.4f;
     public override string ToString() { return id; }
 }
@@ -58,7 +57,6 @@ public class PartResource
 {
     public string resourceName;
     public double amount, maxAmount;
-    public bool flowState = true, isTweakable = true;
     public Part part;
     public PartResourceDefinition info;
 }
@@ -156,11 +154,6 @@ public class Part : MonoBehaviour
 
     public AttachNode FindAttachNode(string nodeId) { return attachNodes.Find(n => n.id == nodeId); }
 
-    public AttachNode FindAttachNodeByPart(Part p)
-    {
-        AttachNode found = attachNodes.Find(n => n.attachedPart == p);
-        return found ?? (srfAttachNode != null && srfAttachNode.attachedPart == p ? srfAttachNode : null);
-    }
 
     /// <summary>Calls the [KSPEvent] of that name on every module of the part.</summary>
     public void SendEvent(string eventName) { SendEvent(eventName, null); }
@@ -288,7 +281,6 @@ public class FlagSite : PartModule { }
 
 public class ModuleAnimateGeneric : PartModule
 {
-    [KSPField] public string animationName = "";
     [KSPField] public int CrewCapacity;
 }
 

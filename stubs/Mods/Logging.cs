@@ -18,7 +18,5 @@ namespace KSP_Log
         public void Error(string message) { Write(LEVEL.ERROR, "ERROR", message); }
         public void Warning(string message) { Write(LEVEL.WARNING, "WARNING", message); }
         public void Info(string message) { Write(LEVEL.INFO, "INFO", message); }
-        public void Detail(string message) { Write(LEVEL.DETAIL, "DETAIL", message); }
-        public void Trace(string message) { Write(LEVEL.TRACE, "TRACE", message); }
     }
 }

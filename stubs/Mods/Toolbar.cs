@@ -49,12 +49,6 @@ namespace ToolbarControl_NS
             if (makeCall && onFalse != null) onFalse();
         }
 
-        public void SetTrue(bool makeCall = false)
-        {
-            if (isOn) return;
-            isOn = true;
-            if (makeCall && onTrue != null) onTrue();
-        }
 
         private void OnDestroy() { buttons.Remove(this); }
     }

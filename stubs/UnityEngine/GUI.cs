@@ -23,7 +23,6 @@ namespace UnityEngine
         public EventType type { get; set; }
         public Vector2 mousePosition { get; set; }
         public int button { get; set; }
-        public KeyCode keyCode { get; set; }
         public bool shift { get { return Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift); } }
         public bool alt { get { return Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt); } }
         public bool control { get { return Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl); } }
@@ -260,8 +259,6 @@ namespace UnityEngine
         private static GUISkin current;
         public static GUISkin skin { get { return current ?? (current = defaultSkin ?? (defaultSkin = new GUISkin { name = "Default" })); } set { current = value; } }
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
         public static bool changed { get; set; }
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
@@ -285,7 +282,6 @@ namespace UnityEngine
         public static void DragWindow() { }
         public static void DragWindow(Rect position) { }
         public static void FocusControl(string name) { }
-        public static void SetNextControlName(string name) { }
 
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text)
         {

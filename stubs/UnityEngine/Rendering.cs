@@ -20,7 +20,6 @@ namespace UnityEngine
         public Vector3[] normals { get { return (Vector3[])normalArray.Clone(); } set { normalArray = (Vector3[])value.Clone(); } }
         public Vector2[] uv { get { return (Vector2[])uvArray.Clone(); } set { uvArray = (Vector2[])value.Clone(); } }
         public int[] triangles { get { return (int[])triangleArray.Clone(); } set { triangleArray = (int[])value.Clone(); RecalculateBounds(); } }
-        public int vertexCount { get { return vertexArray.Length; } }
 
         public void RecalculateBounds()
         {
@@ -44,7 +43,6 @@ namespace UnityEngine
             normalArray = sum;
         }
 
-        public void RecalculateTangents() { }
 
         internal Mesh Copy()
         {
@@ -165,7 +163,6 @@ namespace UnityEngine
         public int positionCount { get { return points.Length; } set { Array.Resize(ref points, value); } }
         public void SetPosition(int index, Vector3 position) { points[index] = position; }
         public Vector3 GetPosition(int index) { return points[index]; }
-        public void SetPositions(Vector3[] positions) { points = (Vector3[])positions.Clone(); }
     }
 
     public class PhysicMaterial : Object { }
@@ -266,8 +263,7 @@ namespace UnityEngine
         private static readonly List<Camera> cameras = new List<Camera>();
         public float fieldOfView = 60f;
         public int cullingMask = -1;
-        public float nearClipPlane = 0.3f, farClipPlane = 1000f;
-        public bool orthographic;
+        public float farClipPlane = 1000f;
 
         public Camera() { cameras.Add(this); }
 
@@ -301,11 +297,6 @@ namespace UnityEngine
             return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z);
         }
 
-        public Vector3 ScreenToWorldPoint(Vector3 screen)
-        {
-            Vector3 local = new Vector3((screen.x - Screen.width * 0.5f) * screen.z / Focal, (screen.y - Screen.height * 0.5f) * screen.z / Focal, screen.z);
-            return transform.position + transform.rotation * local;
-        }
 
         public Ray ScreenPointToRay(Vector3 screen)
         {

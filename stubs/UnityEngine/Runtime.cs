@@ -166,8 +166,6 @@ namespace UnityEngine
         public static float realtimeSinceStartup { get { return realtime; } }
         public static float unscaledTime { get { return realtime; } }
         public static float time { get { return realtime; } }
-        public static float deltaTime { get { return 0.02f; } }
-        public static float unscaledDeltaTime { get { return 0.02f; } }
     }
 
     public static class Screen
@@ -195,7 +193,6 @@ namespace UnityEngine
         public static bool GetKeyUp(KeyCode key) { int f; return upFrame.TryGetValue(key, out f) && f == Time.frame; }
         public static bool GetMouseButton(int button) { return GetKey(KeyCode.Mouse0 + button); }
         public static bool GetMouseButtonDown(int button) { return GetKeyDown(KeyCode.Mouse0 + button); }
-        public static bool GetMouseButtonUp(int button) { return GetKeyUp(KeyCode.Mouse0 + button); }
     }
 
     public enum KeyCode
@@ -214,7 +211,6 @@ namespace UnityEngine
         internal static void Write(string line) { Lines.Add(line); }
         public static void Log(object message) { Write(message != null ? message.ToString() : "Null"); }
         public static void LogWarning(object message) { Write(message != null ? message.ToString() : "Null"); }
-        public static void LogError(object message) { Write(message != null ? message.ToString() : "Null"); }
         public static void LogException(Exception exception) { Write("Exception: " + exception); }
     }
 }
