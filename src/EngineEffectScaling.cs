@@ -14,15 +14,17 @@ namespace PartSculptor
     internal sealed class EngineEffectScaling
     {
         private readonly Part part;
-        private readonly Transform model;
         private readonly Dictionary<Transform, Vector3> native = new Dictionary<Transform, Vector3>();
         private Vector3 stretch = Vector3.one;
         private float nextRefresh;
 
+        /// <summary>
+        /// Effects are looked for anywhere under the part, the model included, since engines and
+        /// Waterfall put theirs on the model's transforms.
+        /// </summary>
         internal EngineEffectScaling(Part part, Transform model)
         {
             this.part = part;
-            this.model = model;
         }
 
         private static bool IsWaterfall(Renderer renderer)
@@ -33,15 +35,14 @@ namespace PartSculptor
         }
 
         /// <summary>
-        /// Records the effects not seen before. Effects inside the model already follow its stretch
-        /// and are left to it, and those of attached parts to their own part.
+        /// Records the effects not seen before. Those of attached parts are left to their own part.
         /// </summary>
         private void Discover()
         {
             if (part == null) return;
             foreach (Renderer renderer in part.GetComponentsInChildren<Renderer>(true))
             {
-                if (renderer == null || (model != null && renderer.transform.IsChildOf(model)) || renderer.GetComponentInParent<Part>() != part) continue;
+                if (renderer == null || renderer.GetComponentInParent<Part>() != part) continue;
                 bool stock = renderer is ParticleSystemRenderer;
                 if (!(stock && Settings.ScaleEngineEffects) && !(IsWaterfall(renderer) && Settings.ScaleWaterfallEffects)) continue;
                 if (!native.ContainsKey(renderer.transform)) native[renderer.transform] = renderer.transform.localScale;
