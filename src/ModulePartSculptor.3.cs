@@ -251,12 +251,13 @@ namespace PartSculptor
             if (hasCareerLimits)
             {
                 MorphFace[] requestedFaces = { bottom, top };
-                foreach (MorphFace requestedFace in requestedFaces)
+                for (int face = 0; face < requestedFaces.Length; face++)
                 {
+                    MorphFace requestedFace = requestedFaces[face];
                     double nextDimension = scaleX * requestedFace.Width;
                     double nextDepth = scaleZ * requestedFace.Depth;
-                    if ((nextDimension > careerLimits.maxAxis && nextDimension > scaleX * GetMorphFace(0).Width) ||
-                        (nextDepth > careerLimits.maxAxis && nextDepth > scaleZ * GetMorphFace(0).Depth))
+                    if ((nextDimension > careerLimits.maxAxis && nextDimension > scaleX * GetMorphFace(face).Width) ||
+                        (nextDepth > careerLimits.maxAxis && nextDepth > scaleZ * GetMorphFace(face).Depth))
                     {
                         return;
                     }

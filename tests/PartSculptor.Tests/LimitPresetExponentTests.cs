@@ -52,6 +52,23 @@ public class LimitPresetExponentTests
         Assert.Equal("Limited by SPH Career level 3", Game.PawValue(tank, "Scale safety"));
     }
 
+    [Fact]
+    public void CareerLimitsRefuseGrowingEachFacePastTheLimit()
+    {
+        Game.Start();
+        Part tank = Game.Place();
+        ModulePartSculptor sculptor = tank.Sculptor();
+        // A bottom face wider than a level 1 building allows, made before the limits applied.
+        sculptor.SetMorphFaces(new MorphFace(2f, 1f, 0f, 0f), new MorphFace(1f, 1f, 0f, 0f));
+        Host.Career(1, 1);
+        // The top face may not grow past 1.5, whatever the bottom face already is.
+        sculptor.SetMorphFaces(new MorphFace(2f, 1f, 0f, 0f), new MorphFace(1.9f, 1f, 0f, 0f));
+        Assert.Equal(1f, sculptor.GetMorphFace(1).Width);
+        // The bottom face may shrink while still past the limit.
+        sculptor.SetMorphFaces(new MorphFace(1.8f, 1f, 0f, 0f), new MorphFace(1f, 1f, 0f, 0f));
+        Assert.Equal(1.8f, sculptor.GetMorphFace(0).Width);
+    }
+
     [Theory]
     [InlineData("wheel.cfg", "Wheel module: ModuleWheelBase")]
     [InlineData("dockingPortJr.cfg", "Docking port: ModuleDockingNode")]
