@@ -14,12 +14,12 @@ public class CraftLoadJobTests
     /// </summary>
     private static Part[] Craft()
     {
-        Game.Start();
-        Part tank = Game.Place();
+        Session.Start();
+        Part tank = Session.Place();
         Part below = Host.AddPart(tank.partInfo, tank, "bottom", "top");
         Part above = Host.AddPart(tank.partInfo, tank, "top", "bottom");
         Host.Frame(2);
-        Game.Stretch(tank, 1.5f, 2f, 1.5f);
+        Session.Stretch(tank, 1.5f, 2f, 1.5f);
         Host.SetField(tank.Sculptor(), "numericTiltFace", "Top");
         Host.SetField(tank.Sculptor(), "numericTiltXDegrees", 10f);
         Host.ClickEvent(tank.Sculptor(), "ApplyNumericFaceTilt");
@@ -53,8 +53,8 @@ public class CraftLoadJobTests
         ConfigNode craft = Host.SaveShip();
         // The player lowers maxScale: the tank loads 1.5 high, while the saved positions of its
         // children are those of the 2 high tank.
-        Game.Start("maxScale = 1.5");
-        Game.Load("fuelTank.cfg");
+        Session.Start("maxScale = 1.5");
+        Session.Load("fuelTank.cfg");
         List<Part> parts = Host.LoadShip(craft, GameScenes.EDITOR);
         Host.Frame(3);
         Part tank = parts[0], below = parts[1], above = parts[2];

@@ -14,8 +14,8 @@ public class ExclusionUndoTests
     [InlineData("flag.cfg", "flagpole")]            // by its FlagSite module alone
     public void EvaKerbalsAndFlagsGetNoControlsAndAreNeverScaled(string file, string name)
     {
-        Game.Start();
-        ConfigNode config = ConfigNode.Load(Path.Combine(Game.Checkout, "example", file)).GetNode("PART");
+        Session.Start();
+        ConfigNode config = ConfigNode.Load(Path.Combine(Session.Checkout, "example", file)).GetNode("PART");
         config.SetValue("name", name);
         AvailablePart info = Host.LoadPart(config);
         Host.LoadScene(GameScenes.EDITOR);
@@ -37,8 +37,8 @@ public class ExclusionUndoTests
     [Fact]
     public void ScaleTiltAndLockChangesTakeABackupAndUndoHidesTheGizmos()
     {
-        Game.Start();
-        Part tank = Game.Place();
+        Session.Start();
+        Part tank = Session.Place();
         ModulePartSculptor sculptor = tank.Sculptor();
         Host.Select(tank);
         Host.ClickEvent(sculptor, "ToggleControlsWindow");
@@ -56,7 +56,7 @@ public class ExclusionUndoTests
         Assert.Equal((true, 2), (sculptor.lockAxes, Host.Backups));
         Host.SetField(sculptor, "numericTiltXDegrees", 10f);
         Host.ClickEvent(sculptor, "ApplyNumericFaceTilt");
-        Assert.Equal("10.0° (X +10.0°, Z 0.0°)", Game.PawValue(tank, "Top face tilt"));
+        Assert.Equal("10.0° (X +10.0°, Z 0.0°)", Session.PawValue(tank, "Top face tilt"));
         Assert.Equal(3, Host.Backups);
 
         Host.ClickEvent(sculptor, "ToggleScalingGizmo");

@@ -54,8 +54,8 @@ public class FaceMorphJobTests
     [Fact]
     public void TiltingAFaceByNumbersShearsTheMeshAndTurnsItsNode()
     {
-        Game.Start();
-        Part tank = Game.Place();
+        Session.Start();
+        Part tank = Session.Place();
         Host.Select(tank);
         TiltByNumbers(tank, "Top", 20f, 0f);
         // The top face rises by tan 20° along +X; the top node keeps its place and turns 20°.
@@ -67,12 +67,12 @@ public class FaceMorphJobTests
         Assert.Equal(new Vector3(0f, 0.9375f, 0f), top.position);
         Assert.Equal(-Mathf.Sin(20f * Mathf.Deg2Rad), top.orientation.x, 4);
         Assert.Equal(Mathf.Cos(20f * Mathf.Deg2Rad), top.orientation.y, 4);
-        Assert.Equal("20.0° (X +20.0°, Z 0.0°)", Game.PawValue(tank, "Top face tilt"));
-        Assert.Equal("0.0° (X 0.0°, Z 0.0°)", Game.PawValue(tank, "Bottom face tilt"));
-        Assert.Equal("Applied Top face: X 20°, Z 0°", Game.PawValue(tank, "Numeric tilt status"));
+        Assert.Equal("20.0° (X +20.0°, Z 0.0°)", Session.PawValue(tank, "Top face tilt"));
+        Assert.Equal("0.0° (X 0.0°, Z 0.0°)", Session.PawValue(tank, "Bottom face tilt"));
+        Assert.Equal("Applied Top face: X 20°, Z 0°", Session.PawValue(tank, "Numeric tilt status"));
         Assert.Equal(1, Host.Backups);
         // A shear keeps the volume, so mass and capacity stay.
-        Assert.Equal("1x", Game.PawValue(tank, "Volume multiplier"));
+        Assert.Equal("1x", Session.PawValue(tank, "Volume multiplier"));
         Assert.Equal(180, tank.Resources.Get("LiquidFuel").maxAmount, 3);
         // The side node keeps its size through the morph.
         Assert.Equal(1, tank.srfAttachNode.size);
@@ -81,29 +81,29 @@ public class FaceMorphJobTests
         Host.Frame(2);
         Assert.True(Has(Corners(tank), 0.625f, 0.9375f, 0.625f));
         Assert.Equal(Vector3.up, top.orientation);
-        Assert.Equal("0.0° (X 0.0°, Z 0.0°)", Game.PawValue(tank, "Top face tilt"));
+        Assert.Equal("0.0° (X 0.0°, Z 0.0°)", Session.PawValue(tank, "Top face tilt"));
     }
 
     [Fact]
     public void AnAnglePastMaxFaceTiltIsRefused()
     {
-        Game.Start("maxFaceTilt = 0.5");
-        Part tank = Game.Place();
+        Session.Start("maxFaceTilt = 0.5");
+        Part tank = Session.Place();
         Host.Select(tank);
         // tan 20° = 0.364 is within the limit, tan 30° = 0.577 is not.
         TiltByNumbers(tank, "Bottom", 20f, 0f);
         TiltByNumbers(tank, "Bottom", 30f, 0f);
-        Assert.Equal("Angle exceeds maxFaceTilt or has invalid face dimensions", Game.PawValue(tank, "Numeric tilt status"));
+        Assert.Equal("Angle exceeds maxFaceTilt or has invalid face dimensions", Session.PawValue(tank, "Numeric tilt status"));
         Assert.Contains("PartSculptor: Angle exceeds maxFaceTilt or has invalid face dimensions", Host.Messages);
         Assert.Equal(Tan20, tank.Sculptor().morphBottomTiltX, 4);
-        Assert.Equal("20.0° (X +20.0°, Z 0.0°)", Game.PawValue(tank, "Bottom face tilt"));
+        Assert.Equal("20.0° (X +20.0°, Z 0.0°)", Session.PawValue(tank, "Bottom face tilt"));
     }
 
     [Fact]
     public void DraggingFaceHandlesResizesTiltsAndMovesTheFace()
     {
-        Game.Start();
-        Part tank = Game.Place();
+        Session.Start();
+        Part tank = Session.Place();
         Host.Select(tank);
         ModulePartSculptor sculptor = tank.Sculptor();
         Host.ClickEvent(sculptor, "ToggleFaceMorphGizmo");
@@ -118,7 +118,7 @@ public class FaceMorphJobTests
         Assert.Equal(1.4f, sculptor.morphTopZ, 4);
         Assert.True(Has(Corners(tank), 0.875f, 0.9375f, -0.875f));
         float volume = (2f + 2f * 1.4f + 2f * 1.96f) / 6f;
-        Assert.Equal(volume.ToString("0.###") + "x", Game.PawValue(tank, "Volume multiplier"));
+        Assert.Equal(volume.ToString("0.###") + "x", Session.PawValue(tank, "Volume multiplier"));
         Assert.Equal(180 * volume, tank.Resources.Get("LiquidFuel").maxAmount, 2);
         Assert.Equal(0.25f * volume, sculptor.GetModuleMass(tank.mass, ModifierStagingSituation.CURRENT) + tank.mass, 4);
         Assert.Equal(1, Host.Backups);
@@ -145,12 +145,12 @@ public class FaceMorphJobTests
     [Fact]
     public void AStackAttachedPartIsRescaledToTheLargerNode()
     {
-        Game.Start();
-        Part big = Game.Place("bigTank.cfg");
+        Session.Start();
+        Part big = Session.Place("bigTank.cfg");
         Host.Select(big);
         Host.SetField(big.Sculptor(), "matchNodeSizes", true);
         Host.Frame();
-        Part small = Host.AddPart(Game.Load("fuelTank.cfg"), big, "bottom", "top");
+        Part small = Host.AddPart(Session.Load("fuelTank.cfg"), big, "bottom", "top");
         Host.Frame(3);
         // Size 2 over size 1: the 1.25 m part doubles across, its height stays.
         ModulePartSculptor sculptor = small.Sculptor();
@@ -163,8 +163,8 @@ public class FaceMorphJobTests
     [Fact]
     public void AnAttachedFaceIsFittedToTheParentsMorphedFace()
     {
-        Game.Start();
-        Part tank = Game.Place();
+        Session.Start();
+        Part tank = Session.Place();
         Host.Select(tank);
         TiltByNumbers(tank, "Bottom", 20f, 0f);
         Host.SetField(tank.Sculptor(), "matchAttachedFaces", true);
@@ -195,8 +195,8 @@ public class FaceMorphJobTests
     [Fact]
     public void AMorphStepIsMirroredOntoTheNeighbourAndTheChildTurns()
     {
-        Game.Start();
-        Part tank = Game.Place();
+        Session.Start();
+        Part tank = Session.Place();
         Part child = Host.AddPart(tank.partInfo, tank, "bottom", "top");
         Host.Frame(2);
         Host.Select(tank);

@@ -52,8 +52,8 @@ public class GizmoToolJobTests
     [Fact]
     public void DraggingTheXHandleStretchesXAndTheHandleFollowsTheMouse()
     {
-        Game.Start();
-        Part tank = Game.Place();
+        Session.Start();
+        Part tank = Session.Place();
         Host.Select(tank);
         Host.ClickEvent(tank.Sculptor(), "ToggleScalingGizmo");
         Host.Frame();
@@ -84,8 +84,8 @@ public class GizmoToolJobTests
     [Fact]
     public void ShiftSnapsAltKeepsProportionsCtrlCouplesXZAndEscOrRightClickCancels()
     {
-        Game.Start();
-        Part tank = Game.Place();
+        Session.Start();
+        Part tank = Session.Place();
         Host.Select(tank);
         Host.ClickEvent(tank.Sculptor(), "ToggleScalingGizmo");
         Host.Frame();
@@ -128,8 +128,8 @@ public class GizmoToolJobTests
     [Fact]
     public void StretchAndMorphButtonsPickAPartAndSwitchModes()
     {
-        Game.Start();
-        Part tank = Game.Place();
+        Session.Start();
+        Part tank = Session.Place();
         // Both buttons sit right of the stock row's last button (Root), the morph one after the stretch one.
         Assert.Equal(Corner("ButtonRoot", 3).x, Corner("PartSculptor Editor Tool", 0).x, 0.01);
         Assert.True(Corner("PartSculptor Morph Editor Tool", 0).x > Corner("PartSculptor Editor Tool", 3).x);
@@ -153,8 +153,8 @@ public class GizmoToolJobTests
     [Fact]
     public void AStockToolANumberKeyOrUndoLeavesTheModeAndAPartWithoutTheModuleIsReported()
     {
-        Game.Start();
-        Part tank = Game.Place();
+        Session.Start();
+        Part tank = Session.Place();
         ConfigNode plain = new ConfigNode("PART");
         plain.AddValue("name", "plainPart");
         plain.AddValue("title", "Plain Part");

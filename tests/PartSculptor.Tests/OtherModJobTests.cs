@@ -8,9 +8,9 @@ public class OtherModJobTests
     [Fact]
     public void TweakScaleFactorCombinesWithTheStretch()
     {
-        Game.Start();
-        Part tank = Game.Place("tweakScaleTank.cfg");
-        Game.Stretch(tank, 2f, 1f, 1f);
+        Session.Start();
+        Part tank = Session.Place("tweakScaleTank.cfg");
+        Session.Stretch(tank, 2f, 1f, 1f);
         Host.SetField(tank.Modules["TweakScale"], "currentScaleFactor", 1.5f);
         // OnPartScaleChanged applies the combined scale at once, before another frame.
         Assert.Equal(new Vector3(3f, 1.5f, 1.5f), tank.transform.Find("model").localScale);
@@ -22,12 +22,12 @@ public class OtherModJobTests
     [Fact]
     public void B9VolumeCapacitiesNodesAndMassFollowTheStretchAndSubtypes()
     {
-        Game.Start();
-        Part tank = Game.Place("b9Tank.cfg");
+        Session.Start();
+        Part tank = Session.Place("b9Tank.cfg");
         ModuleB9PartSwitch fuel = (ModuleB9PartSwitch)tank.Modules[0], length = (ModuleB9PartSwitch)tank.Modules[1];
         tank.Resources.Get("LiquidFuel").amount = 90;
-        Game.Stretch(tank, 1f, 2f, 1f);
-        Assert.Equal("800", Game.PawValue(tank, "Tank volume"));
+        Session.Stretch(tank, 1f, 2f, 1f);
+        Assert.Equal("800", Session.PawValue(tank, "Tank volume"));
         Assert.Equal(360, tank.Resources.Get("LiquidFuel").maxAmount, 3);
         Assert.Equal(180, tank.Resources.Get("LiquidFuel").amount, 3);
         Assert.Equal(440, tank.Resources.Get("Oxidizer").maxAmount, 3);
@@ -47,14 +47,14 @@ public class OtherModJobTests
     [Fact]
     public void ModularFuelTankVolumeFollowsTheStretch()
     {
-        Game.Start();
-        Part tank = Game.Place("mftTank.cfg");
+        Session.Start();
+        Part tank = Session.Place("mftTank.cfg");
         tank.Resources.Get("Oxidizer").amount = 110;
-        Game.Stretch(tank, 2f, 1f, 1f);
+        Session.Stretch(tank, 2f, 1f, 1f);
         ModuleFuelTanks mft = tank.FindModuleImplementing<ModuleFuelTanks>();
         Assert.Equal(800, mft.volume, 3);
         Assert.Equal(1000, mft.totalVolume, 3);
-        Assert.Equal("800 L", Game.PawValue(tank, "Volume"));
+        Assert.Equal("800 L", Session.PawValue(tank, "Volume"));
         Assert.Equal(360, tank.Resources.Get("LiquidFuel").maxAmount, 3);
         Assert.Equal(220, tank.Resources.Get("Oxidizer").amount, 3);
     }
@@ -64,9 +64,9 @@ public class OtherModJobTests
     [InlineData("ifsTank.cfg", "LiquidFuel", 800, 0.02f)]
     public void FuelSwitchIsSeenAndResourcesRebased(string file, string resource, double capacity, float tankMass)
     {
-        Game.Start();
-        Part tank = Game.Place(file);
-        Game.Stretch(tank, 2f, 1f, 1f);
+        Session.Start();
+        Part tank = Session.Place(file);
+        Session.Stretch(tank, 2f, 1f, 1f);
         Host.ClickEvent(tank.Modules[0], "NextTankSetup");
         Host.Frame(3);
         // The new setup's authored capacity and its tank mass, doubled with the stretch.

@@ -10,20 +10,20 @@ public class PortEffectLogTests
     [Fact]
     public void DockingPortTypeAndRangesFollowThePortFace()
     {
-        Game.Start();
-        Part port = Game.Place("dockingPort.cfg");
+        Session.Start();
+        Part port = Session.Place("dockingPort.cfg");
         ModuleDockingNode node = port.FindModuleImplementing<ModuleDockingNode>();
         // The port faces +Y, so X and Z size its face: 2 x 2 doubles the 1.25 m face to 2.5 m.
-        Game.Stretch(port, 2f, 1f, 2f);
+        Session.Stretch(port, 2f, 1f, 2f);
         Assert.Equal("size2", node.nodeType);
         Assert.Equal(1f, node.acquireRange, 5);
         Assert.Equal(0.12f, node.captureRange, 5);
         // Stretching along the port's own axis leaves the face, so the native values come back.
-        Game.Stretch(port, 1f, 3f, 1f);
+        Session.Stretch(port, 1f, 3f, 1f);
         Assert.Equal("size1", node.nodeType);
         Assert.Equal(0.5f, node.acquireRange, 5);
         // A face of 1.25 * sqrt(1.5) = 1.531 m is no stock size.
-        Game.Stretch(port, 1.5f, 1f, 1f);
+        Session.Stretch(port, 1.5f, 1f, 1f);
         Assert.Equal("PartSculptorDock_1531mm", node.nodeType);
         Assert.Equal(0.06f * Mathf.Sqrt(1.5f), node.captureRange, 5);
     }
@@ -31,18 +31,18 @@ public class PortEffectLogTests
     [Fact]
     public void EngineEffectsFollowTheStretchAndLaterOnesAreFoundOnRefresh()
     {
-        Game.Start("effectRefreshSeconds = 1");
-        Part tank = Game.Place();
-        Part engine = Host.AddPart(Game.Load("engineEffects.cfg"), tank, "bottom", "top");
+        Session.Start("effectRefreshSeconds = 1");
+        Part tank = Session.Place();
+        Part engine = Host.AddPart(Session.Load("engineEffects.cfg"), tank, "bottom", "top");
         Host.Frame(2);
         Transform plume = Host.AddEffect(engine, "plume");
         Transform waterfall = Host.AddEffect(engine, "waterfallPlume", "Waterfall/Additive (Dynamic)");
         Transform plain = Host.AddEffect(engine, "shroud", "KSP/Diffuse");
         // The tank's stretch leaves the effects of the engine below it alone.
-        Game.Stretch(tank, 8f, 1f, 1f);
+        Session.Stretch(tank, 8f, 1f, 1f);
         Assert.Equal(Vector3.one, plume.localScale);
         // 2 x 4 x 1 has a linear size of 2.
-        Game.Stretch(engine, 2f, 4f, 1f);
+        Session.Stretch(engine, 2f, 4f, 1f);
         Assert.Equal(2f, plume.localScale.x, 5);
         Assert.Equal(2f, waterfall.localScale.y, 5);
         Assert.Equal(Vector3.one, plain.localScale);
@@ -56,17 +56,17 @@ public class PortEffectLogTests
     [Fact]
     public void ChangeLogNamesThePartAndEachChangedValueOnlyWhenOn()
     {
-        Game.Start("debugLogChanges = true");
-        Part tank = Game.Place();
-        Game.Stretch(tank, 2f, 1f, 1f);
+        Session.Start("debugLogChanges = true");
+        Part tank = Session.Place();
+        Session.Stretch(tank, 2f, 1f, 1f);
         string[] lines = Host.Log.Where(l => l.Contains("ScaleDebug exampleFuelTank")).ToArray();
         Assert.Contains(lines, l => l.EndsWith("[geometry] model.localScale: (1, 1, 1) -> (2, 1, 1) (prefab=(1, 1, 1))"));
         Assert.Contains(lines, l => l.Contains("[resource] LiquidFuel.maxAmount: 180 -> 360 (native=180; factor=2)"));
         // The surface node moves out with X; the top node stays where it was and logs nothing.
         Assert.Contains(lines, l => l.EndsWith("[attach node] surface.position: (0.625, 0, 0) -> (1.25, 0, 0)"));
         Assert.DoesNotContain(lines, l => l.Contains("top.position"));
-        Game.Start();
-        Game.Stretch(Game.Place(), 2f, 1f, 1f);
+        Session.Start();
+        Session.Stretch(Session.Place(), 2f, 1f, 1f);
         Assert.DoesNotContain(Host.Log, l => l.Contains("ScaleDebug"));
     }
 }

@@ -11,55 +11,55 @@ public class StretchJobTests
     [Fact]
     public void StartRegistersWithTheToolbarAndReadsBothSettingsFiles()
     {
-        Game.Install("maxScale = 5");
-        System.IO.File.WriteAllText(System.IO.Path.Combine(Game.PluginData, "UserSettings.cfg"),
+        Session.Install("maxScale = 5");
+        System.IO.File.WriteAllText(System.IO.Path.Combine(Session.PluginData, "UserSettings.cfg"),
             "PARTSCULPTOR_USER_SETTINGS\n{\n\tlockProportionsDefault = True\n}\n");
-        Game.MainMenu();
-        Part part = Game.Place();
+        Session.MainMenu();
+        Part part = Session.Place();
         Assert.True(ToolbarControl.registered.ContainsKey("PartSculptor_NS"));
         Assert.NotNull(RegisterToolbar.Log);
         Assert.Equal(5f, Settings.MaxScale);
-        Assert.Equal("On", Game.PawValue(part, "Lock proportions"));
+        Assert.Equal("On", Session.PawValue(part, "Lock proportions"));
     }
 
     [Fact]
     public void StretchingAnAxisScalesTheModelMovesNodesAndNeighbours()
     {
-        Game.Start();
-        Part tank = Game.Place();
+        Session.Start();
+        Part tank = Session.Place();
         Part below = Host.AddPart(tank.partInfo, tank, "bottom", "top");
         Host.Frame(2);
-        Game.Stretch(tank, 2f, 1.5f, 1f);
+        Session.Stretch(tank, 2f, 1.5f, 1f);
         Assert.Equal(new Vector3(2f, 1.5f, 1f), tank.transform.Find("model").localScale);
         Assert.Equal(new Vector3(1.25f, 0f, 0f), tank.srfAttachNode.position);
         Assert.Equal(-1.40625f, tank.FindAttachNode("bottom").position.y, 4);
         // The part below still meets the stretched bottom node.
         Assert.Equal(-1.40625f - 0.9375f, below.transform.position.y, 4);
-        Assert.Equal("3x", Game.PawValue(tank, "Volume multiplier"));
-        Assert.Equal("LiquidFuel 540, Oxidizer 660", Game.PawValue(tank, "Tank capacity"));
+        Assert.Equal("3x", Session.PawValue(tank, "Volume multiplier"));
+        Assert.Equal("LiquidFuel 540, Oxidizer 660", Session.PawValue(tank, "Tank capacity"));
     }
 
     [Fact]
     public void DryMassAndCostFollowTheVolume()
     {
-        Game.Start();
-        Part tank = Game.Place();
-        Game.Stretch(tank, 2f, 2f, 1f);
+        Session.Start();
+        Part tank = Session.Place();
+        Session.Stretch(tank, 2f, 2f, 1f);
         ModulePartSculptor sculptor = tank.Sculptor();
         // Dry mass 0.25 t and dry cost 500 - (180 * 0.8 + 220 * 0.18) = 316.4, both times 4.
         Assert.Equal(0.75f, sculptor.GetModuleMass(tank.mass, ModifierStagingSituation.CURRENT), 4);
         Assert.Equal(316.4f * 4f - 500f, sculptor.GetModuleCost(tank.partInfo.cost, ModifierStagingSituation.CURRENT), 2);
-        Assert.Equal("1 t", Game.PawValue(tank, "Dry mass"));
-        Assert.Equal("1,266 funds", Game.PawValue(tank, "Dry cost"));
+        Assert.Equal("1 t", Session.PawValue(tank, "Dry mass"));
+        Assert.Equal("1,266 funds", Session.PawValue(tank, "Dry cost"));
     }
 
     [Fact]
     public void ResourcesKeepTheirFillFractionAsCapacityScales()
     {
-        Game.Start();
-        Part tank = Game.Place();
+        Session.Start();
+        Part tank = Session.Place();
         tank.Resources.Get("LiquidFuel").amount = 45;
-        Game.Stretch(tank, 1f, 3f, 1f);
+        Session.Stretch(tank, 1f, 3f, 1f);
         PartResource fuel = tank.Resources.Get("LiquidFuel");
         Assert.Equal(540, fuel.maxAmount, 3);
         Assert.Equal(135, fuel.amount, 3);
@@ -69,9 +69,9 @@ public class StretchJobTests
     [Fact]
     public void AStretchedCraftLoadsInFlightWithItsValues()
     {
-        Game.Start();
-        Part tank = Game.Place();
-        Game.Stretch(tank, 2f, 1f, 0.5f);
+        Session.Start();
+        Part tank = Session.Place();
+        Session.Stretch(tank, 2f, 1f, 0.5f);
         tank.Resources.Get("Oxidizer").amount = 100;
         Part loaded = Host.LoadShip(Host.SaveShip(), GameScenes.FLIGHT).Single();
         Host.Frame(5);

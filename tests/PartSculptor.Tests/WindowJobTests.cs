@@ -17,7 +17,7 @@ public class WindowJobTests
     /// <summary>The example tank under another name and title, with or without PartSculptor.</summary>
     private static AvailablePart Variant(string name, string title, bool sculptor = true)
     {
-        ConfigNode config = ConfigNode.Load(Path.Combine(Game.Checkout, "example", "fuelTank.cfg")).GetNode("PART");
+        ConfigNode config = ConfigNode.Load(Path.Combine(Session.Checkout, "example", "fuelTank.cfg")).GetNode("PART");
         config.SetValue("name", name);
         config.SetValue("title", title);
         if (!sculptor) config.RemoveNodes("MODULE");
@@ -27,14 +27,14 @@ public class WindowJobTests
     [Fact]
     public void VesselInspectorListsFiltersAndSelectsPartsInTheEditorAndInFlight()
     {
-        Game.Start();
-        Part tank = Game.Place();
+        Session.Start();
+        Part tank = Session.Place();
         AvailablePart plainInfo = Variant("plainTank", "Plain Tank", false);
         Part plain = Host.AddPart(plainInfo, tank, "bottom", "top");
         Host.Frame(2);
         Part lowest = Host.AddPart(Variant("shortTank", "Short Tank"), plain, "bottom", "top");
         Host.Frame(2);
-        Game.Stretch(tank, 2f, 1f, 1f);
+        Session.Stretch(tank, 2f, 1f, 1f);
         Press(InspectorButton);
         // Scaled parts only: the stretched tank is listed, selected and reported.
         Assert.Contains("Current craft  1 / 3 parts", Host.Screen);
@@ -85,9 +85,9 @@ public class WindowJobTests
     [Fact]
     public void SettingsWindowAppliesCancelsAndSavesUserSettings()
     {
-        Game.Start();
-        Part tank = Game.Place();
-        string file = Path.Combine(Game.PluginData, "UserSettings.cfg");
+        Session.Start();
+        Part tank = Session.Place();
+        string file = Path.Combine(Session.PluginData, "UserSettings.cfg");
         Press(InspectorButton);
         Press("Settings");
         Assert.Contains("[ ] Match node sizes by default", Host.Screen);
@@ -123,7 +123,7 @@ public class WindowJobTests
         Assert.False(ModulePartSculptor.MatchNodeSizesGlobal || ModulePartSculptor.ScaleChildrenGlobal);
         Assert.Equal(0.05f, ScaleUserSettings.MorphSnapIncrement);
         Assert.Same(HighLogic.Skin, ScaleUserSettings.WindowSkin(GUI.skin));
-        Assert.Equal("Off", Game.PawValue(tank, "Match node sizes"));
+        Assert.Equal("Off", Session.PawValue(tank, "Match node sizes"));
 
         // Save writes and closes; a part placed afterwards takes the new default.
         Press("Settings");
@@ -141,16 +141,16 @@ public class WindowJobTests
         Assert.Equal(saved, File.ReadAllText(file));
         Part added = Host.AddPart(tank.partInfo, tank, "bottom", "top");
         Host.Frame(2);
-        Assert.Equal("On", Game.PawValue(added, "Lock proportions"));
+        Assert.Equal("On", Session.PawValue(added, "Lock proportions"));
     }
 
     [Fact]
     public void PresetEditorSavesDuplicatesAppliesDeletesAndReloadsCustomPresets()
     {
-        Game.Start();
-        Part tank = Game.Place();
-        string file = Path.Combine(Game.PluginData, "CustomPresets.cfg");
-        Game.Stretch(tank, 1.5f, 2f, 1f);
+        Session.Start();
+        Part tank = Session.Place();
+        string file = Path.Combine(Session.PluginData, "CustomPresets.cfg");
+        Session.Stretch(tank, 1.5f, 2f, 1f);
         Press(InspectorButton);
         Press("Edit presets");
         // A built-in preset opens read only: typing into its name changes nothing.
@@ -206,9 +206,9 @@ public class WindowJobTests
     [Fact]
     public void ScaledValuesWindowShowsGroupedRowsAndCopiesTheReport()
     {
-        Game.Start();
-        Part tank = Game.Place();
-        Game.Stretch(tank, 1f, 2f, 1f);
+        Session.Start();
+        Part tank = Session.Place();
+        Session.Stretch(tank, 1f, 2f, 1f);
         Host.Select(tank);
         Host.ClickEvent(tank.Sculptor(), "ShowScaledValues");
         Host.Frame(2);
@@ -241,8 +241,8 @@ public class WindowJobTests
     [Fact]
     public void ControlsWindowFollowsTheSelectedPartAndActsAsThePawDoes()
     {
-        Game.Start();
-        Part tank = Game.Place();
+        Session.Start();
+        Part tank = Session.Place();
         Part child = Host.AddPart(Variant("shortTank", "Short Tank"), tank, "bottom", "top");
         Host.Frame(2);
         Host.Select(tank);
@@ -279,7 +279,7 @@ public class WindowJobTests
         foreach (string option in new[] { "Stretch children", "Match node sizes", "Match attached faces", "Copy attached morph steps" })
         {
             Press(option);
-            Assert.Equal("On", Game.PawValue(child, option));
+            Assert.Equal("On", Session.PawValue(child, option));
         }
         Press("Lock X/Z");
         Assert.False(tank.Sculptor().lockMorphXZ);
@@ -313,7 +313,7 @@ public class WindowJobTests
 
         Press("Hide other PartSculptor PAW controls (keep window button)");
         Assert.StartsWith("[Hide PartSculptor controls window]\nLiquidFuel", Host.PAW(tank));
-        Assert.Contains("hidePartSculptorPAWControls = True", File.ReadAllText(Path.Combine(Game.PluginData, "UserSettings.cfg")));
+        Assert.Contains("hidePartSculptorPAWControls = True", File.ReadAllText(Path.Combine(Session.PluginData, "UserSettings.cfg")));
         Press("Close", "PartSculptor - All Controls");
         Assert.DoesNotContain("All Controls", Host.Screen);
         Assert.StartsWith("[Show PartSculptor controls window]", Host.PAW(tank));

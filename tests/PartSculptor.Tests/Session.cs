@@ -13,7 +13,7 @@ using Xunit;
 /// the plug-in installed, the plug-in's static state as a new process has it, and the main menu
 /// started, as the example does.
 /// </summary>
-internal static class Game
+internal static class Session
 {
     internal static readonly string Checkout = FindCheckout();
     private static Dictionary<FieldInfo, object> initialStatics;
