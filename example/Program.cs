@@ -28,7 +28,10 @@ internal static class Program
         Directory.CreateDirectory(Path.Combine(game, "GameData", "PartSculptor", "Plugins"));
         File.Copy(Path.Combine(AppContext.BaseDirectory, "PartSculptor.dll"), Path.Combine(game, "GameData", "PartSculptor", "Plugins", "PartSculptor.dll"));
         Host.Root = game;
-        Host.LoadConfig(Path.Combine(here, "example", "Resources.cfg"));
+        // The game reads every config it finds: here the example's files that hold no part
+        // (resources, exponent rules).
+        foreach (string config in Directory.GetFiles(Path.Combine(here, "example"), "*.cfg"))
+            if (ConfigNode.Load(config).GetNode("PART") == null) Host.LoadConfig(config);
 
         Host.LoadScene(GameScenes.MAINMENU);
         Host.Frame();
