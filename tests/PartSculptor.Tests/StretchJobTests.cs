@@ -40,6 +40,33 @@ public class StretchJobTests
     }
 
     [Fact]
+    public void LockedProportionsStretchedChildrenAndCounterpartsFollowTheEdit()
+    {
+        Session.Start();
+        Part tank = Session.Place();
+        Part above = Host.AddPart(tank.partInfo, tank, "top", "bottom");
+        Host.Frame(2);
+        Host.SetField(tank.Sculptor(), "lockAxes", true);
+        Host.SetField(tank.Sculptor(), "scaleX", 2f);
+        Host.Frame(3);
+        Assert.Equal(new Vector3(2f, 2f, 2f), tank.transform.Find("model").localScale);
+        // With Stretch children on, halving the height halves the part above, which still sits
+        // on the top node.
+        Host.SetField(tank.Sculptor(), "lockAxes", false);
+        Host.SetField(tank.Sculptor(), "scaleChildren", true);
+        Host.SetField(tank.Sculptor(), "scaleY", 1f);
+        Host.Frame(3);
+        Assert.Equal(new Vector3(1f, 0.5f, 1f), above.transform.Find("model").localScale);
+        Assert.Equal(0.9375f + 0.9375f * 0.5f, above.transform.position.y, 4);
+        // A counterpart takes the edit of its twin.
+        Part twin = Host.AddSymmetry(above, 2)[1];
+        Host.Frame(3);
+        Host.SetField(above.Sculptor(), "scaleZ", 3f);
+        Host.Frame(3);
+        Assert.Equal(new Vector3(1f, 0.5f, 3f), twin.transform.Find("model").localScale);
+    }
+
+    [Fact]
     public void DryMassAndCostFollowTheVolume()
     {
         Session.Start();
