@@ -42,7 +42,13 @@ namespace StandIn
         public static string Screen { get { return GuiRecorder.LastScreen; } }
 
         /// <summary>Undo backups the editor took since the scene loaded.</summary>
-        public static int Backups { get { return EditorLogic.fetch != null ? EditorLogic.fetch.backups : 0; } }
+        public static int Backups { get { return EditorLogic.fetch != null ? EditorLogic.fetch.backups.Count : 0; } }
+
+        /// <summary>The ship as the last undo backup kept it, or null.</summary>
+        public static ConfigNode LastBackup
+        {
+            get { return EditorLogic.fetch != null && EditorLogic.fetch.backups.Count > 0 ? EditorLogic.fetch.backups[EditorLogic.fetch.backups.Count - 1] : null; }
+        }
 
         /// <summary>Ends everything of an earlier run: objects, configs, parts, input, logs.</summary>
         public static void Reset()

@@ -68,10 +68,21 @@ public class EditorLogic : MonoBehaviour
     public Camera editorCamera;
     public EditorToolsUI toolsUI;
     public ConstructionMode EditorConstructionMode { get; internal set; }
-    /// <summary>How many undo backups were taken.</summary>
-    internal int backups;
+    /// <summary>Undo backups, oldest first: the ship as it was, each part's modules saved.</summary>
+    internal readonly List<ConfigNode> backups = new List<ConfigNode>();
 
-    public void SetBackup() { backups++; }
+    /// <summary>Keeps the ship as it is now for undo, saving every module as a craft save does.</summary>
+    public void SetBackup()
+    {
+        ConfigNode backup = new ConfigNode("SHIP");
+        foreach (Part part in ship.parts)
+        {
+            ConfigNode node = backup.AddNode("PART");
+            node.AddValue("part", part.partInfo != null ? part.partInfo.name : part.name);
+            foreach (PartModule module in part.Modules) module.Save(node.AddNode("MODULE"));
+        }
+        backups.Add(backup);
+    }
     public bool AnyTextFieldHasFocus() { return GUIUtility.keyboardControl != 0; }
 }
 

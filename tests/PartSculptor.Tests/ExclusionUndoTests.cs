@@ -47,6 +47,8 @@ public class ExclusionUndoTests
         Host.Click("Set");
         Host.Frame();
         Assert.Equal((2f, 1), (sculptor.scaleX, Host.Backups));
+        // The backup was taken before the change: it holds the old width.
+        Assert.Equal("1", Host.LastBackup.GetNode("PART").GetNodes("MODULE").Single(m => m.GetValue("name") == "ModulePartSculptor").GetValue("scaleX"));
         // Setting the value it already has is no change and takes no backup.
         Host.Click("Set");
         Host.Frame();
