@@ -28,6 +28,7 @@ namespace StandIn
             set
             {
                 root = Path.GetFullPath(value);
+                gameTypes = null;
                 KSPUtil.ApplicationRootPath = root.EndsWith(Path.DirectorySeparatorChar.ToString()) ? root : root + Path.DirectorySeparatorChar;
             }
         }
@@ -113,13 +114,16 @@ namespace StandIn
             };
         }
 
+        private static List<Type> gameTypes;
+
         /// <summary>
         /// The game's own types (this stand-in) and every plug-in DLL under GameData, as the game
-        /// loads them. A plug-in the application already references is taken from there, so it
-        /// is loaded once.
+        /// loads them once at start. A plug-in the application already references is taken from
+        /// there, so it is loaded once.
         /// </summary>
-        private static IEnumerable<Type> GameTypes()
+        private static List<Type> GameTypes()
         {
+            if (gameTypes != null) return gameTypes;
             List<Assembly> assemblies = new List<Assembly> { typeof(Host).Assembly };
             string gameData = Path.Combine(root, "GameData");
             if (Directory.Exists(gameData))
@@ -131,12 +135,13 @@ namespace StandIn
                     catch (IOException) { assembly = System.Runtime.Loader.AssemblyLoadContext.Default.LoadFromAssemblyPath(dll); }
                     if (!assemblies.Contains(assembly)) assemblies.Add(assembly);
                 }
+            gameTypes = new List<Type>();
             foreach (Assembly assembly in assemblies)
             {
-                Type[] types;
-                try { types = assembly.GetTypes(); } catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
-                foreach (Type t in types) yield return t;
+                try { gameTypes.AddRange(assembly.GetTypes()); }
+                catch (ReflectionTypeLoadException ex) { gameTypes.AddRange(ex.Types.Where(t => t != null)); }
             }
+            return gameTypes;
         }
 
         private static Type ModuleType(string name)
