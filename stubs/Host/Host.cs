@@ -342,7 +342,7 @@ namespace StandIn
         }
 
         /// <summary>On the next frame the first button, toggle or grid item with that caption is clicked.</summary>
-        public static void Click(string caption) { GuiRecorder.PendingClick = caption; }
+        public static void Click(string caption) { Click(caption, null); }
 
         /// <summary>On the next frame the text field after that label gets the text.</summary>
         public static void Type(string label, string text) { GuiRecorder.PendingTypeLabel = label; GuiRecorder.PendingTypeText = text; }
