@@ -8,12 +8,15 @@ namespace PartSculptor
     /// Keeps a part's engine effects sized with its stretch: stock effects (objects with a
     /// ParticleSystemRenderer) and Waterfall effects (renderers whose shader name holds
     /// "Waterfall"). Each effect's native local scale is recorded once, and the effect is set to
-    /// it times the stretch's linear size. Engines create effects when they light, so Update looks
-    /// for new ones every EffectRefreshSeconds.
+    /// it times the stretch's linear size, with the model's own stretch divided out of an effect
+    /// inside the model. Engines create effects when they light, so Update looks for new ones
+    /// every EffectRefreshSeconds.
     /// </summary>
     internal sealed class EngineEffectScaling
     {
         private readonly Part part;
+        private readonly Part prefab;
+        private readonly Transform model;
         private readonly Dictionary<Transform, Vector3> native = new Dictionary<Transform, Vector3>();
         private Vector3 stretch = Vector3.one;
         private float nextRefresh;
@@ -25,6 +28,24 @@ namespace PartSculptor
         internal EngineEffectScaling(Part part, Transform model)
         {
             this.part = part;
+            this.model = model;
+            prefab = part != null && part.partInfo != null ? part.partInfo.partPrefab : null;
+        }
+
+        /// <summary>
+        /// The prefab's transform at the same path under the part, or null. A part copied in the
+        /// editor is copied from the live part, so only the prefab holds the native values.
+        /// </summary>
+        private Transform PrefabTwin(Transform transform)
+        {
+            if (prefab == null) return null;
+            string path = null;
+            for (Transform t = transform; t != part.transform; t = t.parent)
+            {
+                if (t == null) return null;
+                path = path == null ? t.name : t.name + "/" + path;
+            }
+            return path != null ? prefab.transform.Find(path) : null;
         }
 
         private static bool IsWaterfall(Renderer renderer)
@@ -45,7 +66,9 @@ namespace PartSculptor
                 if (renderer == null || renderer.GetComponentInParent<Part>() != part) continue;
                 bool stock = renderer is ParticleSystemRenderer;
                 if (!(stock && Settings.ScaleEngineEffects) && !(IsWaterfall(renderer) && Settings.ScaleWaterfallEffects)) continue;
-                if (!native.ContainsKey(renderer.transform)) native[renderer.transform] = renderer.transform.localScale;
+                if (native.ContainsKey(renderer.transform)) continue;
+                Transform twin = PrefabTwin(renderer.transform);
+                native[renderer.transform] = (twin != null ? twin : renderer.transform).localScale;
             }
         }
 
@@ -59,11 +82,16 @@ namespace PartSculptor
             this.stretch = stretch;
             Discover();
             float linear = Linear(stretch);
+            // The model already carries the stretch, so an effect inside it has the model's own
+            // stretch divided out.
+            Transform prefabModel = PrefabTwin(model);
+            Vector3 nativeModel = prefabModel != null ? prefabModel.localScale : Vector3.one;
+            Vector3 inside = new Vector3(linear * nativeModel.x / model.localScale.x, linear * nativeModel.y / model.localScale.y, linear * nativeModel.z / model.localScale.z);
             foreach (KeyValuePair<Transform, Vector3> effect in native)
             {
                 if (effect.Key == null) continue;
                 Vector3 before = effect.Key.localScale;
-                effect.Key.localScale = effect.Value * linear;
+                effect.Key.localScale = effect.Key.IsChildOf(model) ? Vector3.Scale(effect.Value, inside) : effect.Value * linear;
                 ScaleDebug.Change(part, "effects", effect.Key.name + ".localScale", before, effect.Key.localScale);
             }
         }

@@ -217,13 +217,14 @@ namespace StandIn
         }
 
         /// <summary>
-        /// An effect object under the part, as an engine creates when it lights: a particle system
-        /// renderer, or with a shader name a mesh renderer using that shader.
+        /// An effect object under the part (or under the transform given, such as its model), as
+        /// an engine creates when it lights: a particle system renderer, or with a shader name a
+        /// mesh renderer using that shader.
         /// </summary>
-        public static Transform AddEffect(Part part, string name, string shader = null)
+        public static Transform AddEffect(Part part, string name, string shader = null, Transform under = null)
         {
             GameObject go = new GameObject(name);
-            go.transform.SetParent(part.transform, false);
+            go.transform.SetParent(under ?? part.transform, false);
             Renderer renderer = shader == null ? (Renderer)go.AddComponent<ParticleSystemRenderer>() : go.AddComponent<MeshRenderer>();
             renderer.sharedMaterial = new Material(Shader.Find(shader ?? "KSP/Particles/Additive"));
             return go.transform;

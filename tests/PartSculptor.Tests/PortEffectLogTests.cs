@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using PartSculptor;
 using StandIn;
@@ -29,28 +30,52 @@ public class PortEffectLogTests
     }
 
     [Fact]
-    public void EngineEffectsFollowTheStretchAndLaterOnesAreFoundOnRefresh()
+    public void EngineEffectsFollowTheStretchInsideAndBesideTheModelOnCopiesAndInFlight()
     {
         Session.Start("effectRefreshSeconds = 1");
         Part tank = Session.Place();
-        Part engine = Host.AddPart(Session.Load("engineEffects.cfg"), tank, "bottom", "top");
+        AvailablePart info = Session.Load("engineEffects.cfg");
+        // The engine's own effects: a plume beside its model and a half-size flame inside it.
+        Host.AddEffect(info.partPrefab, "plume");
+        Host.AddEffect(info.partPrefab, "flame", null, info.partPrefab.transform.Find("model")).localScale = 0.5f * Vector3.one;
+        Part engine = Host.AddPart(info, tank, "bottom", "top");
         Host.Frame(2);
-        Transform plume = Host.AddEffect(engine, "plume");
+        Transform plume = engine.transform.Find("plume");
         Transform waterfall = Host.AddEffect(engine, "waterfallPlume", "Waterfall/Additive (Dynamic)");
         Transform plain = Host.AddEffect(engine, "shroud", "KSP/Diffuse");
         // The tank's stretch leaves the effects of the engine below it alone.
         Session.Stretch(tank, 8f, 1f, 1f);
         Assert.Equal(Vector3.one, plume.localScale);
-        // 2 x 4 x 1 has a linear size of 2.
+        // 2 x 4 x 1 has a linear size of 2, in the world whether or not the effect is inside the
+        // stretched model.
         Session.Stretch(engine, 2f, 4f, 1f);
-        Assert.Equal(2f, plume.localScale.x, 5);
+        AssertEffectSizes(engine, 2f, 1f);
         Assert.Equal(2f, waterfall.localScale.y, 5);
         Assert.Equal(Vector3.one, plain.localScale);
+        // A symmetry copy is copied from the stretched engine, yet starts from the native sizes.
+        Part copy = Host.AddSymmetry(engine, 2)[1];
+        Host.Frame(2);
+        AssertEffectSizes(copy, 2f, 1f);
         Transform late = Host.AddEffect(engine, "late");
         Host.Frame();
         Assert.Equal(Vector3.one, late.localScale);
         Host.Frame(50);
         Assert.Equal(2f, late.localScale.z, 5);
+        List<Part> engines = Host.LoadShip(Host.SaveShip(), GameScenes.FLIGHT).Where(p => p.partInfo == info).ToList();
+        Host.Frame(2);
+        Assert.Equal(2, engines.Count);
+        foreach (Part loaded in engines) AssertEffectSizes(loaded, 2f, 1f);
+    }
+
+    /// <summary>Each axis of the engine's plume and flame in world scale.</summary>
+    private static void AssertEffectSizes(Part engine, float plume, float flame)
+    {
+        Vector3 plumeSize = engine.transform.Find("plume").lossyScale, flameSize = engine.transform.Find("model/flame").lossyScale;
+        for (int axis = 0; axis < 3; axis++)
+        {
+            Assert.Equal(plume, plumeSize[axis], 4);
+            Assert.Equal(flame, flameSize[axis], 4);
+        }
     }
 
     [Fact]
