@@ -14,10 +14,9 @@ namespace PartSculptor
         internal FaceTiltAngles GetFaceTiltDegrees(int face)
         {
             MorphFace current = GetMorphFace(face);
-            // The angle depends on the part scales as well as the raw tilt, so the same stored
-            // tilt reads differently after rescaling.
+            // The morph is laid on the already stretched part, so its angle needs unit scales.
             return FaceMorphCore.GetTiltDegrees(current.Width, current.Depth,
-                current.TiltX, current.TiltZ, scaleX, scaleY, scaleZ);
+                current.TiltX, current.TiltZ, 1, 1, 1);
         }
 
         internal string GetFaceTiltDisplay(int face)
@@ -117,10 +116,10 @@ namespace PartSculptor
             }
             MorphFace currentFace = GetMorphFace(face);
             double rawTiltX, rawTiltZ;
-            // Degrees are converted to raw tilt using the face size and part scales. A result past
-            // MaxFaceTilt, or one from unusable dimensions, fails.
+            // Degrees are converted to raw tilt using the face size alone, as GetFaceTiltDegrees
+            // reads it. A result past MaxFaceTilt, or one from unusable dimensions, fails.
             if (!FaceMorphCore.TryTiltFromDegrees(currentFace.Width, currentFace.Depth,
-                scaleX, scaleY, scaleZ, numericTiltXDegrees, numericTiltZDegrees,
+                1, 1, 1, numericTiltXDegrees, numericTiltZDegrees,
                 Settings.MaxFaceTilt, out rawTiltX, out rawTiltZ))
             {
                 NumericTiltError("Angle exceeds maxFaceTilt or has invalid face dimensions");
@@ -581,7 +580,7 @@ namespace PartSculptor
             MorphStep shapedTarget;
             if (!FaceMorphStepCore.TryMirrorInclinationStep(before.SourceBefore,
                 ToMorphStep(driver.GetMorphFace(sourceFace)), before.NeighborBefore, target,
-                driver.scaleX, driver.scaleY, driver.scaleZ, scaleX, scaleY, scaleZ,
+                1, 1, 1, 1, 1, 1,
                 before.RecipientXSourceX, before.RecipientXSourceZ, before.RecipientZSourceX,
                 before.RecipientZSourceZ, before.RecipientYSourceY, out shapedTarget))
             {

@@ -250,7 +250,7 @@ namespace PartSculptor
                 }
                 // The warning names Career only when the Career volume was the binding cap, within
                 // a small tolerance.
-                limitWarning = hasCareer && maxVolume <= care.maxVolume * 1.0000001 ? "Limited by " + care.facility + " Career level " + care.level + " volume" : "Limited by maximum mass/volume multiplier";
+                limitWarning = hasCareer && care.maxVolume <= maxVolume * 1.0000001 ? "Limited by " + care.facility + " Career level " + care.level + " volume" : "Limited by maximum mass/volume multiplier";
                 WarnOnce(limitWarning);
             }
             // Records the accepted scale and marks it validated, so the next Apply does not

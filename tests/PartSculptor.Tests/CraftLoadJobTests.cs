@@ -83,7 +83,7 @@ public class CraftLoadJobTests
         parts = Host.LoadShip(Host.SaveShip(), GameScenes.FLIGHT);
         Host.Frame();
         Part tank = parts[0];
-        Assert.Equal(0.13224524f, tank.Sculptor().morphTopTiltX, 5);
+        Assert.Equal(Mathf.Tan(10f * Mathf.Deg2Rad), tank.Sculptor().morphTopTiltX, 5);
         Assert.Equal(vertices, Vertices(tank));
         Assert.Equal(nodes, Nodes(parts));
         Assert.Equal(srf, tank.srfAttachNode.position);

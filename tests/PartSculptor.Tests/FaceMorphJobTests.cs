@@ -84,6 +84,32 @@ public class FaceMorphJobTests
         Assert.Equal("0.0° (X 0.0°, Z 0.0°)", Session.PawValue(tank, "Top face tilt"));
     }
 
+    /// <summary>The slope along X of the bottom or top face of the model's mesh, in degrees.</summary>
+    private static float SlopeX(Part part, bool top)
+    {
+        List<Vector3> corners = Corners(part);
+        float halfWidth = corners.Max(c => c.x);
+        float[] ends = new[] { halfWidth, -halfWidth }.Select(x => corners.Where(c => Mathf.Abs(c.x - x) < 1e-4f && c.z > 0f)
+            .Select(c => c.y).OrderBy(y => top ? -y : y).First()).ToArray();
+        return Mathf.Atan2(ends[0] - ends[1], 2f * halfWidth) * Mathf.Rad2Deg;
+    }
+
+    [Fact]
+    public void FaceAnglesOnAStretchedPartAreTheAnglesOfTheMesh()
+    {
+        Session.Start();
+        Part tank = Session.Place();
+        Host.Select(tank);
+        TiltByNumbers(tank, "Top", 20f, 0f);
+        // Twice as wide, the part keeps its top face at 20°, and a typed angle gives that slope.
+        Session.Stretch(tank, 2f, 1f, 1f);
+        TiltByNumbers(tank, "Bottom", -30f, 0f);
+        Assert.Equal(20f, SlopeX(tank, true), 2);
+        Assert.Equal(-30f, SlopeX(tank, false), 2);
+        Assert.Equal("20.0° (X +20.0°, Z 0.0°)", Session.PawValue(tank, "Top face tilt"));
+        Assert.Equal("30.0° (X -30.0°, Z 0.0°)", Session.PawValue(tank, "Bottom face tilt"));
+    }
+
     [Fact]
     public void AnAnglePastMaxFaceTiltIsRefused()
     {

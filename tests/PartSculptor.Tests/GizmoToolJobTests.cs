@@ -133,6 +133,10 @@ public class GizmoToolJobTests
         // Both buttons sit right of the stock row's last button (Root), the morph one after the stretch one.
         Assert.Equal(Corner("ButtonRoot", 3).x, Corner("PartSculptor Editor Tool", 0).x, 0.01);
         Assert.True(Corner("PartSculptor Morph Editor Tool", 0).x > Corner("PartSculptor Editor Tool", 3).x);
+        // From another stock mode, the tool switches the editor to Place.
+        Host.Click("ButtonOffset");
+        Host.Frame();
+        Assert.Equal(ConstructionMode.Move, EditorLogic.fetch.EditorConstructionMode);
         Host.Click("PartSculptor Editor Tool");
         Host.Frame();
         Assert.True(InputLockManager.IsLocked(ControlTypes.EDITOR_PAD_PICK_PLACE));

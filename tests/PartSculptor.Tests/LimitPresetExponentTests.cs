@@ -34,7 +34,7 @@ public class LimitPresetExponentTests
     [Fact]
     public void CareerLimitsFollowTheLevelOfTheEditorBuilding()
     {
-        Session.Start();
+        Session.Start("maxMassMultiplier = 30");
         Host.Career(1, 3);
         Part tank = Session.Place();
         Assert.Equal("VAB level 1: axes 0.75-1.5x; volume <= 3x", Session.PawValue(tank, "Career scale limits"));
@@ -50,6 +50,11 @@ public class LimitPresetExponentTests
         Host.Frame(3);
         AssertAxes(new Vector3(10f, 1f, 1f), tank);
         Assert.Equal("Limited by SPH Career level 3", Session.PawValue(tank, "Scale safety"));
+        // The mass cap of 30 binds before the level's volume of 1000, and the reason says so.
+        Host.SetField(tank.Sculptor(), "scaleY", 10f);
+        Host.Frame(3);
+        AssertAxes(new Vector3(10f, 3f, 1f), tank);
+        Assert.Equal("Limited by maximum mass/volume multiplier", Session.PawValue(tank, "Scale safety"));
     }
 
     [Fact]

@@ -98,16 +98,16 @@ public class StretchJobTests
     {
         Session.Start();
         Part tank = Session.Place();
-        Session.Stretch(tank, 2f, 1f, 0.5f);
+        Session.Stretch(tank, 2f, 1.5f, 0.5f);
         tank.Resources.Get("Oxidizer").amount = 100;
         Part loaded = Host.LoadShip(Host.SaveShip(), GameScenes.FLIGHT).Single();
         Host.Frame(5);
         ModulePartSculptor sculptor = loaded.Sculptor();
-        Assert.Equal(new Vector3(2f, 1f, 0.5f), new Vector3(sculptor.scaleX, sculptor.scaleY, sculptor.scaleZ));
-        Assert.Equal(new Vector3(2f, 1f, 0.5f), loaded.transform.Find("model").localScale);
+        Assert.Equal(new Vector3(2f, 1.5f, 0.5f), new Vector3(sculptor.scaleX, sculptor.scaleY, sculptor.scaleZ));
+        Assert.Equal(new Vector3(2f, 1.5f, 0.5f), loaded.transform.Find("model").localScale);
         Assert.Equal(new Vector3(1.25f, 0f, 0f), loaded.srfAttachNode.position);
-        Assert.Equal(180, loaded.Resources.Get("LiquidFuel").maxAmount, 3);
+        Assert.Equal(270, loaded.Resources.Get("LiquidFuel").maxAmount, 3);
         Assert.Equal(100, loaded.Resources.Get("Oxidizer").amount, 3);
-        Assert.Equal(0.25f, sculptor.GetModuleMass(loaded.mass, ModifierStagingSituation.CURRENT) + loaded.mass, 4);
+        Assert.Equal(0.375f, sculptor.GetModuleMass(loaded.mass, ModifierStagingSituation.CURRENT) + loaded.mass, 4);
     }
 }
