@@ -94,7 +94,9 @@ internal static class Program
             if (module is IPartCostModifier) cost += ((IPartCostModifier)module).GetModuleCost(part.partInfo.cost, ModifierStagingSituation.CURRENT);
         }
         Console.WriteLine("-- GetModuleMass: " + Number(mass) + " (dry mass " + Number(part.mass + mass) + " t)");
-        Console.WriteLine("-- GetModuleCost: " + Number(cost) + " (cost " + Number(part.partInfo.cost + cost) + ")");
+        // The game's dry cost: the part's cost and the modules' deltas, less its resources at full.
+        double dryCost = part.partInfo.cost + cost - part.Resources.Sum(r => r.maxAmount * r.info.unitCost);
+        Console.WriteLine("-- GetModuleCost: " + Number(cost) + " (dry cost " + Number(dryCost) + ")");
     }
 
     /// <summary>Sets the shown PAW field, or clicks the shown PAW button, that has that label.</summary>
@@ -114,7 +116,12 @@ internal static class Program
         throw new ArgumentException("No PAW control " + text + " to " + kind);
     }
 
-    private static string Number(double value) { return value.ToString("0.####", CultureInfo.InvariantCulture); }
+    /// <summary>Up to four decimals; a value that rounds to zero prints as 0, not -0.</summary>
+    private static string Number(double value)
+    {
+        string text = value.ToString("0.####", CultureInfo.InvariantCulture);
+        return text == "-0" ? "0" : text;
+    }
 
     private static string FindCheckout()
     {

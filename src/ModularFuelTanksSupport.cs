@@ -140,7 +140,9 @@ namespace PartSculptor
 
         /// <summary>
         /// Sums GetModuleMass over enabled providers that implement IPartMassModifier. A call made
-        /// while a sum is already running returns 0 instead of recursing.
+        /// while a sum is already running returns 0 instead of recursing. ModuleFuelTanks is left
+        /// out: it sizes its own mass and cost by the volume it is given, so its report is no
+        /// native value to scale.
         /// </summary>
         internal float NativeMass(float native, ModifierStagingSituation sit)
         {
@@ -153,7 +155,7 @@ namespace PartSculptor
                 foreach (Provider provider in providers)
                 {
                     IPartMassModifier modifier = provider.Module as IPartMassModifier;
-                    if (modifier == null || !provider.Module.isEnabled)
+                    if (modifier == null || !provider.Module.isEnabled || provider.Kind == ProviderKind.ModularFuelTanks)
                         continue;
                     // A throwing provider is logged and skipped, so the others still count.
                     try { total += modifier.GetModuleMass(native, sit); }
@@ -186,7 +188,7 @@ namespace PartSculptor
                 foreach (Provider provider in providers)
                 {
                     IPartCostModifier modifier = provider.Module as IPartCostModifier;
-                    if (modifier == null || !provider.Module.isEnabled)
+                    if (modifier == null || !provider.Module.isEnabled || provider.Kind == ProviderKind.ModularFuelTanks)
                         continue;
                     try { total += modifier.GetModuleCost(native, sit); }
                     catch (Exception e)

@@ -49,12 +49,19 @@ namespace PartSculptor
             double tsAdj = TweakScaleCostAdjustment((float)nativeCost, sit);
             double target = (nativeCost + tsAdj)
                 * ExponentFactor(exponentScaler != null ? exponentScaler.CostExponent : 3.0);
-            // The TweakScale share is subtracted because that module reports it to KSP itself.
-            // Example: native 100, TweakScale +20, factor 2 gives target 240. With defaultCost 100
-            // the delta is 120, and KSP sums 100 + 20 + 120 = 240.
+            // KSP sums defaultCost (which holds the resources at full) and every module's delta,
+            // and takes the cost of the resources the part now holds off for the dry cost, so that
+            // cost is added back here. The TweakScale share is subtracted because that module
+            // reports it to KSP itself. Example: native 100 with 50 of resources (defaultCost
+            // 150), TweakScale +20, factor 2 gives target 240 and resources of 100. The delta is
+            // 240 - 150 - 20 + 100 = 170, KSP sums 150 + 20 + 170 = 340, and the dry cost is 240.
+            double capacityCost = 0;
+            foreach (PartResource r in part.Resources)
+                if (r != null && r.info != null) capacityCost += r.maxAmount * r.info.unitCost;
             double delta = target
                 - defaultCost
                 - tsAdj
+                + capacityCost
                 + B9ExtraCost((float)nativeCost, sit)
                 + FuelSwitchExtraCost((float)nativeCost, sit);
             // Same range guard as the mass delta.

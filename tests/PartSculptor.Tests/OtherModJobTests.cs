@@ -57,6 +57,8 @@ public class OtherModJobTests
         Assert.Equal("800 L", Session.PawValue(tank, "Volume"));
         Assert.Equal(360, tank.Resources.Get("LiquidFuel").maxAmount, 3);
         Assert.Equal(220, tank.Resources.Get("Oxidizer").amount, 3);
+        // Dry mass 0.25 t doubled, and the tank's 800 L x 0.0001 t, which it sizes itself.
+        Assert.Equal("0.58 t", Session.PawValue(tank, "Dry mass"));
     }
 
     [Theory]

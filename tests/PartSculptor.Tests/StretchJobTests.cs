@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using PartSculptor;
 using StandIn;
@@ -66,18 +67,33 @@ public class StretchJobTests
         Assert.Equal(new Vector3(1f, 0.5f, 3f), twin.transform.Find("model").localScale);
     }
 
+    /// <summary>
+    /// The dry cost as the game adds it up: the part's cost (its resources at full) and every
+    /// module's delta, less the resources it now holds at full, in the PAW's format.
+    /// </summary>
+    private static string GameDryCost(Part part)
+    {
+        double cost = part.partInfo.cost + part.Modules.OfType<IPartCostModifier>().Sum(m => m.GetModuleCost(part.partInfo.cost, ModifierStagingSituation.CURRENT))
+            - part.Resources.Sum(r => r.maxAmount * r.info.unitCost);
+        return cost.ToString("N0", CultureInfo.InvariantCulture) + " funds";
+    }
+
     [Fact]
     public void DryMassAndCostFollowTheVolume()
     {
         Session.Start();
         Part tank = Session.Place();
-        Session.Stretch(tank, 2f, 2f, 1f);
         ModulePartSculptor sculptor = tank.Sculptor();
-        // Dry mass 0.25 t and dry cost 500 - (180 * 0.8 + 220 * 0.18) = 316.4, both times 4.
+        // Unstretched the part changes nothing: dry cost 500 - (180 * 0.8 + 220 * 0.18) = 316.4.
+        Assert.Equal(0f, sculptor.GetModuleCost(tank.partInfo.cost, ModifierStagingSituation.CURRENT), 2);
+        Assert.Equal("316 funds", Session.PawValue(tank, "Dry cost"));
+        Assert.Equal("316 funds", GameDryCost(tank));
+        // Dry mass 0.25 t and dry cost 316.4, both times 4.
+        Session.Stretch(tank, 2f, 2f, 1f);
         Assert.Equal(0.75f, sculptor.GetModuleMass(tank.mass, ModifierStagingSituation.CURRENT), 4);
-        Assert.Equal(316.4f * 4f - 500f, sculptor.GetModuleCost(tank.partInfo.cost, ModifierStagingSituation.CURRENT), 2);
         Assert.Equal("1 t", Session.PawValue(tank, "Dry mass"));
         Assert.Equal("1,266 funds", Session.PawValue(tank, "Dry cost"));
+        Assert.Equal("1,266 funds", GameDryCost(tank));
     }
 
     [Fact]
