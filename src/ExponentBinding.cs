@@ -133,10 +133,13 @@ internal sealed class ExponentBinding {
                 return true;
             }
             if (Number(current, out currentNumber)) {
-                double expected = Native * factor;
+                // Apply's converted value, so an integer member's rounding (4.5 written as 5) is
+                // not taken for an outside change.
+                double expected;
+                if (!Number(ConvertNumber(Native * factor, MemberType(Member)), out expected)) expected = Native * factor;
                 // Relative tolerance of 1e-5 with a floor of 1e-5. For example, an expected 2000
                 // tolerates 0.02, while an expected 0.5 tolerates only 0.00001, which absorbs
-                // float and integer rounding.
+                // float rounding.
                 if (Math.Abs(currentNumber - expected) <= Math.Max(0.00001, Math.Abs(expected) * 0.00001)) return false;
                 Native = currentNumber;
                 return true;

@@ -45,6 +45,32 @@ public class OtherModJobTests
     }
 
     [Fact]
+    public void ASubtypeChangeKeepsTheNativeValueOfARoundedIntegerField()
+    {
+        Session.Start();
+        string file = System.IO.Path.Combine(Session.Checkout, "example", "b9Tank.cfg");
+        Host.LoadConfig(file);
+        ConfigNode partNode = ConfigNode.Load(file).GetNode("PART"), animation = partNode.AddNode("MODULE");
+        animation.AddValue("name", "ModuleAnimateGeneric");
+        animation.AddValue("CrewCapacity", "3");
+        ConfigNode rule = partNode.GetNodes("MODULE")[2].AddNode("TWEAKSCALEEXPONENTS");
+        rule.AddValue("name", "ModuleAnimateGeneric");
+        rule.AddValue("CrewCapacity", "1");
+        Host.LoadScene(GameScenes.EDITOR);
+        Part tank = Host.AddPart(Host.LoadPart(partNode));
+        Host.Frame(2);
+        ModuleAnimateGeneric module = tank.FindModuleImplementing<ModuleAnimateGeneric>();
+        // Linear stretch 1.5: 3 x 1.5 = 4.5 is written as 5, and a subtype change keeps 3 as native.
+        Session.Stretch(tank, 1.5f, 1.5f, 1.5f);
+        Assert.Equal(5, module.CrewCapacity);
+        Host.SetField(tank.Modules[0], "currentSubtypeName", "LiquidFuel");
+        Host.Frame(3);
+        Assert.Equal(5, module.CrewCapacity);
+        Session.Stretch(tank, 1f, 1f, 1f);
+        Assert.Equal(3, module.CrewCapacity);
+    }
+
+    [Fact]
     public void ModularFuelTankVolumeFollowsTheStretch()
     {
         Session.Start();
