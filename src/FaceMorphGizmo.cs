@@ -856,7 +856,7 @@ namespace PartSculptor
                     GUI.color = Color.black;
                     GUI.DrawTexture(new Rect(screen[i].x - r - 2f, Screen.height - screen[i].y - r - 2f,
                         r * 2f + 4f, r * 2f + 4f), Texture2D.whiteTexture);
-                    GUI.color = i < 4 ? orange : cyan;
+                    GUI.color = i < 4 || (i >= CornerCount && i < CornerCount + 4) ? orange : cyan;
                     GUI.DrawTexture(new Rect(screen[i].x - r, Screen.height - screen[i].y - r,
                         r * 2f, r * 2f), Texture2D.whiteTexture);
                 }

@@ -107,7 +107,7 @@ namespace PartSculptor
             {
                 MeshFilter[] filters = bundle.GetComponentsInChildren<MeshFilter>(true);
                 for (int i = 0; i < filters.Length; ++i)
-                    if (filters[i] != null && IsMorphInstance(filters[i].sharedMesh)) return true;
+                    if (filters[i] != null && filters[i].GetComponentInParent<Part>() == copy && IsMorphInstance(filters[i].sharedMesh)) return true;
             }
             MeshCollider[] colliders = copy.GetComponentsInChildren<MeshCollider>(true);
             for (int i = 0; i < colliders.Length; ++i)

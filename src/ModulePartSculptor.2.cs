@@ -515,18 +515,17 @@ namespace PartSculptor
         {
             Transform t = part.transform;
             Vector3 before = Target;
-            scaleX = Clamp(scaleX * AxisFactor(frame, t.right, ratio));
-            scaleY = Clamp(scaleY * AxisFactor(frame, t.up, ratio));
-            scaleZ = Clamp(scaleZ * AxisFactor(frame, t.forward, ratio));
-            Vector3 tri = Target;
+            Vector3 tri = new Vector3(scaleX * AxisFactor(frame, t.right, ratio),
+                scaleY * AxisFactor(frame, t.up, ratio), scaleZ * AxisFactor(frame, t.forward, ratio));
+            scaleX = Clamp(tri.x); scaleY = Clamp(tri.y); scaleZ = Clamp(tri.z);
             // Stored-scale limits apply to every propagated child edit.
             if (!ValidateScaleChange(before, null))
             {
                 RefreshDisplays();
                 return false;
             }
-            // tri holds the axes before validation. Any change ValidateScaleChange makes counts as
-            // limited and stops the descent below this part.
+            // tri holds the axes before clamping and validation. Any change Clamp or
+            // ValidateScaleChange makes counts as limited and stops the descent below this part.
             bool proportional = (Target - tri).sqrMagnitude < 1e-10f;
             lastX = scaleX; lastY = scaleY; lastZ = scaleZ;
             if ((Target - before).sqrMagnitude > 1e-10f) SetPresetDisplay("Custom");

@@ -82,6 +82,8 @@ namespace PartSculptor
             pendingAction = null;
             pendingSelection = null;
         }
+        internal static bool Contains(Vector2 guiPoint) { return owner != null && window.Contains(guiPoint); }
+
         private static string Number(double value)
         {
             // Round-trip format with invariant culture, so Save's invariant parse gets back

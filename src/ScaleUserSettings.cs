@@ -595,6 +595,8 @@ namespace PartSculptor
             else Open();
         }
 
+        internal bool Contains(Vector2 guiPoint) { return visible && windowRect.Contains(guiPoint); }
+
         private void Open()
         {
             Settings.Load();
