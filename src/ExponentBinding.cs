@@ -123,8 +123,9 @@ internal sealed class ExponentBinding {
                     bool equal = true;
                     for (int index = 0; index < actual.Length; index++) {
                         Keyframe a = actual[index], n = NativeKeys[index];
-                        if (Math.Abs(a.time - n.time) > 0.00001f || Math.Abs(a.value - n.value * factor) > 0.0001f ||
-                            Math.Abs(a.inTangent - n.inTangent * factor) > 0.0001f || Math.Abs(a.outTangent - n.outTangent * factor) > 0.0001f) { equal = false; break; }
+                        // Compared with the floats Apply wrote, so the rounding of a large value is no change.
+                        if (Math.Abs(a.time - n.time) > 0.00001f || Math.Abs(a.value - (float)(n.value * factor)) > 0.0001f ||
+                            Math.Abs(a.inTangent - (float)(n.inTangent * factor)) > 0.0001f || Math.Abs(a.outTangent - (float)(n.outTangent * factor)) > 0.0001f) { equal = false; break; }
                     }
                     if (equal) return false;
                 }

@@ -251,8 +251,9 @@ namespace PartSculptor
             if (IsIgnoredPart) return;
             if (model == null || prefabNodePos == null) return;
             lastBase = BaseFactor;
-            // The cube root turns the volume factor into a linear one, for example 8 into 2.
-            exponentScaler = new PartExponentScaler(part, this, (float)Math.Pow(StretchVolumeFactor, 1.0 / 3.0), BaseFactor);
+            // The cube root turns the axes' volume factor into a linear one, for example 8 into 2.
+            // The morph's volume is left out, as in every Apply of the scaler.
+            exponentScaler = new PartExponentScaler(part, this, (float)Math.Pow(Math.Max(1e-12, (double)scaleX * scaleY * scaleZ), 1.0 / 3.0), BaseFactor);
             if (exponentScaler.HasCrewRule) crewCapacityScaling = new CrewCapacityScaling(part, exponentScaler.CrewExponent);
             ScaleDebug.Info(part, "startup", "axes=" + ScaleDebug.Format(Target) + "; prefab mass=" +
                 ScaleDebug.Format(NativeDryMass(part.mass)) + "; prefab dry cost=" + ScaleDebug.Format(BaseDryCost(0f)) +
@@ -460,7 +461,8 @@ namespace PartSculptor
                 "proportions locked=" + lockAxes + "; children=" + scaleChildren);
             // Rejected edits still refresh all three displays so the controls show the stored
             // axes.
-            if (!ValidateScaleChange(before, skipLocal))
+            // With proportions locked every axis moved, so none is solved alone for the cap.
+            if (!ValidateScaleChange(before, lockAxes ? null : skipLocal))
             {
                 ScaleDebug.Info(part, "axes", "edit rejected; reason=" + limitWarning);
                 RefreshDisplays();

@@ -642,8 +642,9 @@ namespace PartSculptor
             if (!MorphFacesDiffer(before, match)) { status = "Attached face already matches"; return true; }
             if (childFace == 0) childMatrix = match; else childInterior = match;
             // SetMorphFaces may change the requested face, so the result is read back and
-            // compared.
-            SetMorphFaces(childMatrix, childInterior, false, false, requireMorphedSource);
+            // compared. A child whose face is matched stays where it is.
+            SetMorphFaces(childMatrix, childInterior, false, false, requireMorphedSource,
+                parentMorph.part.parent == part ? parentMorph.part : null);
             var after = GetMorphFace(childFace);
             // Any difference after the write means the match did not take, and it is reported as a
             // failure.

@@ -169,6 +169,24 @@ public class FaceMorphJobTests
     }
 
     [Fact]
+    public void ACopyOfAMorphedAndStretchedPartKeepsItsModuleValues()
+    {
+        Session.Start();
+        Host.LoadConfig(System.IO.Path.Combine(Session.Checkout, "example", "exponents.cfg"));
+        Part engine = Session.Place("engine.cfg");
+        Host.Select(engine);
+        Host.ClickEvent(engine.Sculptor(), "ToggleFaceMorphGizmo");
+        Host.Frame();
+        Drag(engine, new Vector3(0.625f, 0.75f, -0.625f), 50f, 0f, KeyCode.None, KeyCode.LeftShift);
+        Session.Stretch(engine, 2f, 2f, 2f);
+        // The module values follow the axes alone: maxThrust 200 x 8^(2/3), minThrust 20 x 8.
+        Part copy = Host.AddSymmetry(engine, 2)[1];
+        Host.Frame(2);
+        Assert.Equal(800f, copy.FindModuleImplementing<ModuleEngines>().maxThrust, 2);
+        Assert.Equal(160f, copy.FindModuleImplementing<ModuleEngines>().minThrust, 2);
+    }
+
+    [Fact]
     public void AStackAttachedPartIsRescaledToTheLargerNode()
     {
         Session.Start();
@@ -215,6 +233,13 @@ public class FaceMorphJobTests
         Host.Frame();
         Assert.Equal("PartSculptor: Attached top face matched", Host.Messages.Last());
         Assert.Equal(1f / Mathf.Cos(20f * Mathf.Deg2Rad), fitted.morphTopX, 3);
+        Assert.Equal(4, Corners(tank).Count(p => Has(Corners(child), p.x, p.y, p.z)));
+
+        // The child's own tilt fits the parent's face to it, and the child stays where it is.
+        Host.SetField(fitted, "matchAttachedFaces", true);
+        Quaternion turned = child.transform.rotation;
+        TiltByNumbers(child, "Top", 10f, 0f);
+        Assert.Equal(turned, child.transform.rotation);
         Assert.Equal(4, Corners(tank).Count(p => Has(Corners(child), p.x, p.y, p.z)));
     }
 

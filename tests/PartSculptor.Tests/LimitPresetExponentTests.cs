@@ -29,6 +29,13 @@ public class LimitPresetExponentTests
         Assert.Equal("4x", Session.PawValue(tank, "Volume multiplier"));
         Assert.Equal("Limited by maximum mass/volume multiplier", Session.PawValue(tank, "Scale safety"));
         Assert.Null(Session.PawValue(tank, "Career scale limits"));
+        // With proportions locked the axes shrink to the cap together: 2 x 2 x 2 = 8 becomes 4.
+        tank = Session.Place();
+        Host.SetField(tank.Sculptor(), "lockAxes", true);
+        Host.SetField(tank.Sculptor(), "scaleX", 2f);
+        Host.Frame(3);
+        float side = (float)System.Math.Pow(4, 1.0 / 3);
+        AssertAxes(new Vector3(side, side, side), tank);
     }
 
     [Fact]
