@@ -38,6 +38,18 @@ namespace PartSculptor
         }
 
         /// <summary>
+        /// True when a GUI point lies on the controls window or on a part's scaled values window.
+        /// </summary>
+        internal static bool WindowsContain( Vector2 guiPoint )
+        {
+            if ( !HighLogic.LoadedSceneIsEditor ) return false;
+            if ( controlsWindowVisible && controlsWindowRect.Contains( guiPoint ) ) return true;
+            foreach ( ModulePartSculptor module in editorModules )
+                if ( module.scaledValuesWindow.Contains( guiPoint ) ) return true;
+            return false;
+        }
+
+        /// <summary>
         /// This only records the part and does nothing while the window is hidden. Nothing here
         /// switches the window to the part.
         /// </summary>

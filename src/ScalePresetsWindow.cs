@@ -59,6 +59,8 @@ namespace PartSculptor
             InspectorWindowPosition.KeepPartiallyVisible(ref window);
         }
 
+        internal static bool Contains(Vector2 guiPoint) { return owner != null && window.Contains(guiPoint); }
+
         internal static void CloseFor(ModulePartSculptor module)
         {
             if (owner != module)

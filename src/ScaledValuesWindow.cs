@@ -66,6 +66,8 @@ namespace PartSculptor
             scroll = Vector2.zero;
         }
 
+        internal bool Contains(Vector2 guiPoint) { return visible && windowRect.Contains(guiPoint); }
+
         internal void Close()
         {
             visible = false;

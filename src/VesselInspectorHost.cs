@@ -398,10 +398,11 @@ namespace PartSculptor
             if (mouse.x < 0f || mouse.y < 0f || mouse.x >= Screen.width || mouse.y >= Screen.height)
                 return;
             // windowRect uses GUI coordinates with a top-left origin, while Input.mousePosition
-            // has a bottom-left origin, hence the y flip. The settings and preset windows count
-            // as our GUI too.
+            // has a bottom-left origin, hence the y flip. The plug-in's other windows count as our
+            // GUI too.
             Vector2 guiPoint = new Vector2(mouse.x, Screen.height - mouse.y);
-            if (windowRect.Contains(guiPoint) || settingsWindow.Contains(guiPoint) || ScalePresetEditor.Contains(guiPoint))
+            if (windowRect.Contains(guiPoint) || settingsWindow.Contains(guiPoint) || ScalePresetEditor.Contains(guiPoint) ||
+                ScalePresetsWindow.Contains(guiPoint) || ModulePartSculptor.WindowsContain(guiPoint))
                 return;
             if (EventSystem.current != null && EventSystem.current.IsPointerOverGameObject())
                 return;
