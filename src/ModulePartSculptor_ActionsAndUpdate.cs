@@ -260,11 +260,10 @@ namespace PartSculptor
                 // A node counts as externally changed only when no write of ours is recorded for
                 // it and its geometry differs from native times basis by more than 1e-6 (squared
                 // distance) or in size.
-                bool unobservedCurrentGeometry = !hasWrittenNode
+                bool externalChange = !hasWrittenNode
                     && ((expectedPosition - node.position).sqrMagnitude > 1e-6f
                         || (expectedOriginal - node.originalPosition).sqrMagnitude > 1e-6f
                         || expectedSize != node.size);
-                bool externalChange = unobservedCurrentGeometry;
                 // On load with a non-unit Target, node positions also carry Target, which the
                 // division by BaseFactor below would not remove. These nodes therefore keep their
                 // stored baselines rather than being re-derived.
@@ -603,47 +602,47 @@ namespace PartSculptor
                 || !faceMorph.TryGetNativeNodePosition(source, out var nativeConnectionPosition))
             { status = "Connection is not between compatible end-face stack nodes"; return false; }
 
-            var parentMatrix = parentMorph.GetMorphFace(0);
-            var parentInterior = parentMorph.GetMorphFace(1);
+            var parentBottom = parentMorph.GetMorphFace(0);
+            var parentTop = parentMorph.GetMorphFace(1);
             // Each parent face corner goes from parent local to world to child local, and is then
             // taken relative to the child's connecting node.
             var requested = new MorphPoint[4];
             for (int corner = 0; corner < 4; corner++)
             {
-                var parentLocal = parentMorph.faceMorph.Corner(parentFace, corner, parentMatrix, parentInterior);
+                var parentLocal = parentMorph.faceMorph.Corner(parentFace, corner, parentBottom, parentTop);
                 var world = parentMorph.part.transform.TransformPoint(parentLocal);
                 var childLocal = part.transform.InverseTransformPoint(world);
                 var desired = childLocal - source.position;
                 requested[corner] = new MorphPoint(desired.x, desired.y, desired.z);
             }
-            var childMatrix = GetMorphFace(0);
-            var childInterior = GetMorphFace(1);
+            var childBottom = GetMorphFace(0);
+            var childTop = GetMorphFace(1);
             var localMin = faceMorph.Min; var localMax = faceMorph.Max;
             if (!FaceAttachmentMatchCore.TryFit(requested,
                 new MorphPoint(localMin.x, localMin.y, localMin.z),
                 new MorphPoint(localMax.x, localMax.y, localMax.z),
                 new MorphPoint(nativeConnectionPosition.x, nativeConnectionPosition.y, nativeConnectionPosition.z),
-                childFace, ToMatchShape(childMatrix), ToMatchShape(childInterior),
-                out var fitted, out double corrected, true, Settings.MaxFaceTilt))
+                childFace, ToMatchShape(childBottom), ToMatchShape(childTop),
+                out var fitted, out double cornerError, true, Settings.MaxFaceTilt))
             {
                 status = "Face shape cannot safely fit this join";
                 // double.MaxValue means the fit produced no corner error, so none is reported.
-                if (corrected != double.MaxValue)
-                    status += " (corner error " + corrected.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + " m)";
+                if (cornerError != double.MaxValue)
+                    status += " (corner error " + cornerError.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + " m)";
                 ScaleDebug.Info(part, "face match", "skipped " + parentMorph.part.name + ": " + status);
                 return false;
             }
 
             var match = new MorphFace((float)fitted.Width, (float)fitted.Depth, (float)fitted.TiltX, (float)fitted.TiltZ,
                 (float)fitted.OffsetX, (float)fitted.OffsetZ);
-            var before = childFace == 0 ? childMatrix : childInterior;
+            var before = childFace == 0 ? childBottom : childTop;
             // A face that already matches returns success without committing, and the caller skips
             // the ship-modified event on this status.
             if (!MorphFacesDiffer(before, match)) { status = "Attached face already matches"; return true; }
-            if (childFace == 0) childMatrix = match; else childInterior = match;
+            if (childFace == 0) childBottom = match; else childTop = match;
             // SetMorphFaces may change the requested face, so the result is read back and
             // compared. A child whose face is matched stays where it is.
-            SetMorphFaces(childMatrix, childInterior, false, false, requireMorphedSource,
+            SetMorphFaces(childBottom, childTop, false, false, requireMorphedSource,
                 parentMorph.part.parent == part ? parentMorph.part : null);
             var after = GetMorphFace(childFace);
             // Any difference after the write means the match did not take, and it is reported as a
@@ -656,7 +655,7 @@ namespace PartSculptor
             }
             status = "Attached " + (childFace == 0 ? "bottom" : "top") + " face matched";
             // Fits with more than 1 mm of residual corner error are flagged as approximate.
-            if (corrected > .001) status += " (closest fit; " + corrected.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + " m corner error)";
+            if (cornerError > .001) status += " (closest fit; " + cornerError.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + " m corner error)";
             ScaleDebug.Info(part, "face match", status + " to " + parentMorph.part.name);
             return true;
         }

@@ -542,8 +542,8 @@ namespace PartSculptor
 
             // True means scaling is allowed. Scaling and preset controls are disabled when it is
             // false.
-            bool scaleRestricted = CanUseScaleGizmo;
-            if ( !scaleRestricted && !string.IsNullOrEmpty( restrictedReason ) )
+            bool scaleAllowed = CanUseScaleGizmo;
+            if ( !scaleAllowed && !string.IsNullOrEmpty( restrictedReason ) )
             {
                 GUILayout.Label( "Scaling restricted: " + restrictedReason );
             }
@@ -552,7 +552,7 @@ namespace PartSculptor
             // The incoming GUI.enabled is saved and restored so that attachment and morph controls
             // are not disabled along with scaling.
             bool wasEnabled = GUI.enabled;
-            GUI.enabled = wasEnabled && scaleRestricted;
+            GUI.enabled = wasEnabled && scaleAllowed;
             DrawControlsAxis( 0, "Scale X (width)" );
             DrawControlsAxis( 1, "Scale Y (height)" );
             DrawControlsAxis( 2, "Scale Z (depth)" );
@@ -577,7 +577,7 @@ namespace PartSculptor
             DrawControlsLabel( "Career scale limits", displayCareerLimits );
 
             DrawControlsSection( "Presets" );
-            GUI.enabled = wasEnabled && scaleRestricted;
+            GUI.enabled = wasEnabled && scaleAllowed;
             DrawControlsPresets();
             GUI.enabled = wasEnabled;
 

@@ -235,7 +235,7 @@ namespace PartSculptor
             // the combined result. A multiplier of 8 with BaseFactor 2 leaves 1. The 1e-8 floor
             // keeps a zero BaseFactor from dividing by zero.
             double reachableMaximumVolume = Settings.MaxVolumeMultiplier /
-                Math.Max(1e-8, Math.Pow((double)BaseFactor, 3));
+                Math.Max(1e-8, Math.Pow(BaseFactor, 3));
             double maximumVolume = hasCareerLimits ?
                 Math.Min(reachableMaximumVolume, careerLimits.maxVolume) : reachableMaximumVolume;
             // A pre-existing extreme part may already be outside the current Career maximum.
@@ -253,9 +253,9 @@ namespace PartSculptor
                 for (int face = 0; face < requestedFaces.Length; face++)
                 {
                     MorphFace requestedFace = requestedFaces[face];
-                    double nextDimension = scaleX * requestedFace.Width;
+                    double nextWidth = scaleX * requestedFace.Width;
                     double nextDepth = scaleZ * requestedFace.Depth;
-                    if ((nextDimension > careerLimits.maxAxis && nextDimension > scaleX * GetMorphFace(face).Width) ||
+                    if ((nextWidth > careerLimits.maxAxis && nextWidth > scaleX * GetMorphFace(face).Width) ||
                         (nextDepth > careerLimits.maxAxis && nextDepth > scaleZ * GetMorphFace(face).Depth))
                     {
                         return;
@@ -386,12 +386,12 @@ namespace PartSculptor
                 ZFromZ = Vector3.Dot(otherZ, ownerZ),
                 YFromY = Vector3.Dot(otherY, ownerY)
             };
-            MorphStep sideMapValidationEpsilon;
+            MorphStep mappedZeroStep;
             // A zero step is mapped only to test that this orientation is supported. An
             // unsupported map is returned but not cached, so it is recomputed on the next call.
             if (!FaceMorphStepCore.TryMapMirrored(new MorphStep(0, 0, 0, 0, 0, 0),
                 sideMap.XFromX, sideMap.XFromZ, sideMap.ZFromX, sideMap.ZFromZ,
-                sideMap.YFromY, out sideMapValidationEpsilon)) return sideMap;
+                sideMap.YFromY, out mappedZeroStep)) return sideMap;
             connectedSideMaps[node] = sideMap;
             if (other != null)
             {

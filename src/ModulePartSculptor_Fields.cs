@@ -19,7 +19,7 @@ namespace PartSculptor
         [KSPField(isPersistant = true, guiActiveEditor = true, guiName = "Scale X (width)",
             guiFormat = "F3", groupName = "PartSculptor", groupDisplayName = "PartSculptor",
             groupStartCollapsed = true)]
-        [UI_FloatEdit(scene = UI_Scene.Editor, minValue = 0.05f, maxValue = 100f,
+        [UI_FloatEdit(scene = UI_Scene.Editor, minValue = MIN, maxValue = MAX,
             incrementLarge = 0.25f, incrementSmall = 0.05f, incrementSlide = 0.001f,
             sigFigs = 3, affectSymCounterparts = UI_Scene.Editor)]
         public float scaleX = 1f;
@@ -27,7 +27,7 @@ namespace PartSculptor
         /* ── Y up/down, + extends up (+Y) ── */
         [KSPField(isPersistant = true, guiActiveEditor = true, guiName = "Scale Y (height)",
             guiFormat = "F3", groupName = "PartSculptor", groupDisplayName = "PartSculptor")]
-        [UI_FloatEdit(scene = UI_Scene.Editor, minValue = 0.05f, maxValue = 100f,
+        [UI_FloatEdit(scene = UI_Scene.Editor, minValue = MIN, maxValue = MAX,
             incrementLarge = 0.25f, incrementSmall = 0.05f, incrementSlide = 0.001f,
             sigFigs = 3, affectSymCounterparts = UI_Scene.Editor)]
         public float scaleY = 1f;
@@ -35,7 +35,7 @@ namespace PartSculptor
         /* ── Z depth, + extends out (+Z) ── */
         [KSPField(isPersistant = true, guiActiveEditor = true, guiName = "Scale Z (depth)",
             guiFormat = "F3", groupName = "PartSculptor", groupDisplayName = "PartSculptor")]
-        [UI_FloatEdit(scene = UI_Scene.Editor, minValue = 0.05f, maxValue = 100f,
+        [UI_FloatEdit(scene = UI_Scene.Editor, minValue = MIN, maxValue = MAX,
             incrementLarge = 0.25f, incrementSmall = 0.05f, incrementSlide = 0.001f,
             sigFigs = 3, affectSymCounterparts = UI_Scene.Editor)]
         public float scaleZ = 1f;

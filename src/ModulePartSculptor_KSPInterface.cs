@@ -28,9 +28,8 @@ namespace PartSculptor
                 FuelSwitchExtraMass(nativeMass, sit));
             // NaN, infinity or a magnitude beyond float range becomes 0, so KSP never receives a
             // non-finite mass. Casting such a value to float would otherwise give infinity.
-            float result = double.IsNaN(delta) || double.IsInfinity(delta) || System.Math.Abs(delta) > System.Math.Abs((double)float.MaxValue)
+            return double.IsNaN(delta) || double.IsInfinity(delta) || System.Math.Abs(delta) > System.Math.Abs((double)float.MaxValue)
                 ? 0f : (float)delta;
-            return result;
         }
 
         public ModifierChangeWhen GetModuleMassChangeWhen()
@@ -104,7 +103,7 @@ namespace PartSculptor
 
             // The visual factor is the cube of BaseFactor; a BaseFactor of 2 gives 8. When the
             // exponent scaler disables resource scaling, the method returns before any write.
-            double visualFactor = System.Math.Pow((double)BaseFactor, 3.0);
+            double visualFactor = System.Math.Pow(BaseFactor, 3.0);
             if (exponentScaler != null && !exponentScaler.ScaleResources) return;
             double capacityFactor = ExponentFactor(exponentScaler != null ? exponentScaler.CapacityExponent : 3.0);
             // The target combines the visual cube with the stretch capacity factor. For example, 8
@@ -286,9 +285,9 @@ namespace PartSculptor
                     if (!AlmostEqual(r.maxAmount, expectedScaled))
                     {
                         double visualNative = r.maxAmount / visualFactor;
-                        double imftNative = r.maxAmount / previousTargetFactor;
+                        double previousFactorNative = r.maxAmount / previousTargetFactor;
                         if (!AlmostEqual(visualNative, data.nativeCapacity)
-                            && !AlmostEqual(imftNative, data.nativeCapacity))
+                            && !AlmostEqual(previousFactorNative, data.nativeCapacity))
                         {
                             ScaleDebug.Change(part, "resource", data.name + ".nativeCapacity",
                                 data.nativeCapacity, visualNative, "external tank-switcher value");
@@ -318,12 +317,12 @@ namespace PartSculptor
                         // implied by the previous factor to the current one, raised to the amount
                         // exponent. The result is clamped to 0..target.
                         double targetRatio = previousTargetFactor / visualFactor;
-                        double nativeDimension = System.Math.Pow(StretchVolumeFactor, 1.0 / 3.0);
+                        double currentDimension = System.Math.Pow(StretchVolumeFactor, 1.0 / 3.0);
                         double appliedDimension = System.Math.Abs(capacityExp) > 1e-10
                             ? System.Math.Pow(System.Math.Max(1e-12, targetRatio), 1.0 / capacityExp)
-                            : nativeDimension;
+                            : currentDimension;
                         double sourceScaleRatio = System.Math.Pow(
-                            nativeDimension / appliedDimension, amountExp);
+                            currentDimension / appliedDimension, amountExp);
                         r.amount = System.Math.Max(0.0, System.Math.Min(target, oldAmount * sourceScaleRatio));
                     }
                     if (ScaleDebug.Enabled) {
@@ -423,24 +422,24 @@ namespace PartSculptor
             }
 
             if (b9Support != null) {
-                double massExp = ExponentFactor(exponentScaler != null ? exponentScaler.MassExponent : 3.0);
+                double massFactor = ExponentFactor(exponentScaler != null ? exponentScaler.MassExponent : 3.0);
                 ModifierStagingSituation sit = ModifierStagingSituation.CURRENT;
                 float nativeMass = NativeDryMass(part.mass);
                 float nativeCost = BaseDryCost(0f);
                 float subtypeMass = b9Support.GetMassModifier(nativeMass, sit);
                 float subtypeCost = b9Support.GetCostModifier(nativeCost, sit);
-                double costExp = ExponentFactor(exponentScaler != null ? exponentScaler.CostExponent : 3.0);
+                double costFactor = ExponentFactor(exponentScaler != null ? exponentScaler.CostExponent : 3.0);
                 // The baseline column divides the extra by the mass factor to show its unscaled
                 // size. A non-positive factor shows the raw subtype modifier instead.
-                double extraMass = subtypeMass + b9Support.ExtraMass(nativeMass, sit, massExp);
-                double extraCost = subtypeCost + b9Support.ExtraCost(nativeCost, sit, costExp);
+                double extraMass = subtypeMass + b9Support.ExtraMass(nativeMass, sit, massFactor);
+                double extraCost = subtypeCost + b9Support.ExtraCost(nativeCost, sit, costFactor);
                 values.Add(new ScaledValue("B9PartSwitch", "Selected subtypes", "B9 native", b9Support.SelectedSubtypes, "Live variant selection"));
                 b9Support.CollectVolumeValues(values);
                 values.Add(new ScaledValue("B9PartSwitch", "Subtype mass modifier",
-                    massExp > 0 ? extraMass / massExp : subtypeMass, extraMass,
+                    massFactor > 0 ? extraMass / massFactor : subtypeMass, extraMass,
                     "tonnes; includes B9 baseVolume change"));
                 values.Add(new ScaledValue("B9PartSwitch", "Subtype cost modifier",
-                    costExp > 0 ? extraCost / costExp : subtypeCost, extraCost,
+                    costFactor > 0 ? extraCost / costFactor : subtypeCost, extraCost,
                     "funds; includes B9 baseVolume change"));
             }
             if (mftVolumeSupport != null) mftVolumeSupport.CollectVolumeValues(values);
@@ -481,7 +480,7 @@ namespace PartSculptor
 
             // The capacity baseline uses only the visual cube, so any gap between the columns is
             // the stretch capacity factor.
-            double visualFactor = System.Math.Pow((double)BaseFactor, 3.0);
+            double visualFactor = System.Math.Pow(BaseFactor, 3.0);
             foreach (PartResource r in part.Resources) {
                 ResourceScaleData data;
                 if (r == null || !liveResourceScale.TryGetValue(r, out data)) continue;
@@ -490,9 +489,9 @@ namespace PartSculptor
                 values.Add(new ScaledValue("Resources", label + "capacity", scaledCapacity, r.maxAmount, "units"));
                 // The amount baseline is inferred by dividing the current amount by the amount
                 // factor. The row is skipped when that factor is not positive and finite.
-                double scaledAmount = ExponentFactor(exponentScaler != null ? exponentScaler.AmountExponent : 3.0);
-                if (scaledAmount > 0 && !double.IsInfinity(scaledAmount) && !double.IsNaN(scaledAmount))
-                    values.Add(new ScaledValue("Resources", label + "amount", r.amount / scaledAmount, r.amount, "units; baseline inferred at current fill"));
+                double amountFactor = ExponentFactor(exponentScaler != null ? exponentScaler.AmountExponent : 3.0);
+                if (amountFactor > 0 && !double.IsInfinity(amountFactor) && !double.IsNaN(amountFactor))
+                    values.Add(new ScaledValue("Resources", label + "amount", r.amount / amountFactor, r.amount, "units; baseline inferred at current fill"));
             }
 
             // Geometry retains the sculpting factor: the target values below include it.

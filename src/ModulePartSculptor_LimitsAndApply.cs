@@ -59,9 +59,9 @@ namespace PartSculptor
             }
             displayCapacity = resources.Count == 0 ? "None" : string.Join(", ", resources.ToArray());
             UpdateSafetyStatus();
-            CareerScaleLimit care;
-            if (TryGetCareerLimits(out care))
-                displayCareerLimits = string.Format(CultureInfo.InvariantCulture, "{0} level {1}: axes {2:0.###}-{3:0.###}x; volume <= {4:0.###}x", care.facility, care.level, care.minAxis, care.maxAxis, care.maxVolume);
+            CareerScaleLimit careerLimits;
+            if (TryGetCareerLimits(out careerLimits))
+                displayCareerLimits = string.Format(CultureInfo.InvariantCulture, "{0} level {1}: axes {2:0.###}-{3:0.###}x; volume <= {4:0.###}x", careerLimits.facility, careerLimits.level, careerLimits.minAxis, careerLimits.maxAxis, careerLimits.maxVolume);
             else displayCareerLimits = "Not restricted";
             if (Fields != null && Fields["displayCareerLimits"] != null)
                 Fields["displayCareerLimits"].guiActiveEditor = !Settings.HidePartSculptorPAWControls && Settings.EnableCareerLimits && HighLogic.CurrentGame != null && HighLogic.CurrentGame.Mode == Game.Modes.CAREER;
@@ -165,17 +165,17 @@ namespace PartSculptor
                     WarnOnce(limitWarning);
                 }
             }
-            CareerScaleLimit care;
-            bool hasCareer = TryGetCareerLimits(out care);
+            CareerScaleLimit careerLimits;
+            bool hasCareer = TryGetCareerLimits(out careerLimits);
             if (hasCareer)
             {
                 // The request is captured before clamping, so the warning is set only when Career
                 // limits changed something.
                 Vector3 desired = Target;
-                scaleX = LimitCareerAxis(before.x, scaleX, care.minAxis, care.maxAxis);
-                scaleY = LimitCareerAxis(before.y, scaleY, care.minAxis, care.maxAxis);
-                scaleZ = LimitCareerAxis(before.z, scaleZ, care.minAxis, care.maxAxis);
-                if ((desired - Target).sqrMagnitude > 1e-10f) limitWarning = "Limited by " + care.facility + " Career level " + care.level;
+                scaleX = LimitCareerAxis(before.x, scaleX, careerLimits.minAxis, careerLimits.maxAxis);
+                scaleY = LimitCareerAxis(before.y, scaleY, careerLimits.minAxis, careerLimits.maxAxis);
+                scaleZ = LimitCareerAxis(before.z, scaleZ, careerLimits.minAxis, careerLimits.maxAxis);
+                if ((desired - Target).sqrMagnitude > 1e-10f) limitWarning = "Limited by " + careerLimits.facility + " Career level " + careerLimits.level;
             }
             double baseVolume = Math.Pow(BaseFactor, 3);
             double massExponent = exponentScaler != null ? exponentScaler.MassExponent : 3;
@@ -186,7 +186,7 @@ namespace PartSculptor
             // MaxVolumeMultiplier counts the TweakScale base, so it is divided by base^3. A limit
             // of 64 with base 2 leaves a stretch volume of 8.
             double maxVolume = Math.Min(maxMassVolume, Settings.MaxVolumeMultiplier / baseVolume);
-            if (hasCareer) maxVolume = Math.Min(maxVolume, care.maxVolume);
+            if (hasCareer) maxVolume = Math.Min(maxVolume, careerLimits.maxVolume);
             double beforeVolume = (double)before.x * before.y * before.z;
             // A part already over the limit keeps its current volume as the cap. It cannot grow,
             // but it is not forced to shrink.
@@ -198,9 +198,9 @@ namespace PartSculptor
             {
                 // With Career limits, an axis already below the Career minimum keeps its current
                 // value as its floor. The floor is never below Settings.MinScale.
-                double minX = hasCareer ? Math.Min(before.x, care.minAxis) : Settings.MinScale;
-                double minY = hasCareer ? Math.Min(before.y, care.minAxis) : Settings.MinScale;
-                double minZ = hasCareer ? Math.Min(before.z, care.minAxis) : Settings.MinScale;
+                double minX = hasCareer ? Math.Min(before.x, careerLimits.minAxis) : Settings.MinScale;
+                double minY = hasCareer ? Math.Min(before.y, careerLimits.minAxis) : Settings.MinScale;
+                double minZ = hasCareer ? Math.Min(before.z, careerLimits.minAxis) : Settings.MinScale;
                 minX = Math.Max(Settings.MinScale, minX); minY = Math.Max(Settings.MinScale, minY); minZ = Math.Max(Settings.MinScale, minZ);
                 double minVolume = minX * minY * minZ;
                 // If even the smallest allowed box exceeds the cap, no scale fits. All axes
@@ -219,17 +219,17 @@ namespace PartSculptor
                 if (preferredAxis == "scaleX")
                 {
                     double value = maxVolume / (scaleY * (double)scaleZ);
-                    if (value >= minX) { scaleX = Clamp((float)Math.Min(value, hasCareer ? Math.Max(before.x, care.maxAxis) : Settings.MaxScale)); adjusted = true; }
+                    if (value >= minX) { scaleX = Clamp((float)Math.Min(value, hasCareer ? Math.Max(before.x, careerLimits.maxAxis) : Settings.MaxScale)); adjusted = true; }
                 }
                 else if (preferredAxis == "scaleY")
                 {
                     double value = maxVolume / (scaleX * (double)scaleZ);
-                    if (value >= minY) { scaleY = Clamp((float)Math.Min(value, hasCareer ? Math.Max(before.y, care.maxAxis) : Settings.MaxScale)); adjusted = true; }
+                    if (value >= minY) { scaleY = Clamp((float)Math.Min(value, hasCareer ? Math.Max(before.y, careerLimits.maxAxis) : Settings.MaxScale)); adjusted = true; }
                 }
                 else if (preferredAxis == "scaleZ")
                 {
                     double value = maxVolume / (scaleX * (double)scaleY);
-                    if (value >= minZ) { scaleZ = Clamp((float)Math.Min(value, hasCareer ? Math.Max(before.z, care.maxAxis) : Settings.MaxScale)); adjusted = true; }
+                    if (value >= minZ) { scaleZ = Clamp((float)Math.Min(value, hasCareer ? Math.Max(before.z, careerLimits.maxAxis) : Settings.MaxScale)); adjusted = true; }
                 }
                 // Fallback: shrink all requested axes by one shared factor in [0,1], each held at
                 // its floor, and keep the largest factor that fits. 48 halvings give a step of
@@ -250,7 +250,7 @@ namespace PartSculptor
                 }
                 // The warning names Career only when the Career volume was the binding cap, within
                 // a small tolerance.
-                limitWarning = hasCareer && care.maxVolume <= maxVolume * 1.0000001 ? "Limited by " + care.facility + " Career level " + care.level + " volume" : "Limited by maximum mass/volume multiplier";
+                limitWarning = hasCareer && careerLimits.maxVolume <= maxVolume * 1.0000001 ? "Limited by " + careerLimits.facility + " Career level " + careerLimits.level + " volume" : "Limited by maximum mass/volume multiplier";
                 WarnOnce(limitWarning);
             }
             // Records the accepted scale and marks it validated, so the next Apply does not
@@ -401,7 +401,7 @@ namespace PartSculptor
             Vector3 deltaScale = new Vector3(Div(newScale.x, oldScale.x), Div(newScale.y, oldScale.y), Div(newScale.z, oldScale.z));
 
             // Parts are moved only in the editor and only when moveNeighbours is set.
-            bool adjustRayCasts = HighLogic.LoadedSceneIsEditor && moveNeighbours;
+            bool moveAttachedParts = HighLogic.LoadedSceneIsEditor && moveNeighbours;
             if (ScaleDebug.Enabled && ((newScale - oldScale).sqrMagnitude > 1e-10f || !Mathf.Approximately(factor, lastBase)))
                 ScaleDebug.Info(part, "apply", "scale " + ScaleDebug.Format(oldScale) + " -> " + ScaleDebug.Format(newScale) + "; base TweakScale=" + ScaleDebug.Format(factor) + "; volume=" + ScaleDebug.Format(StretchVolumeFactor) + "; move neighbours=" + moveNeighbours + "; move children=" + moveChildren);
             ScaleDebug.Change(part, "geometry", "stretch axes", oldScale, newScale, "TweakScale=" + ScaleDebug.Format(factor) + "; volume=" + ScaleDebug.Format(StretchVolumeFactor));
@@ -443,7 +443,7 @@ namespace PartSculptor
                 nodeHistory.RecordStretched(node.id, node.position);
                 ScaleDebug.Change(part, "attach node", node.id + ".position", oldPosition, node.position); ScaleDebug.Change(part, "attach node", node.id + ".originalPosition", oldOriginalPosition, node.originalPosition); ScaleDebug.Change(part, "attach node", node.id + ".size", oldSize, node.size);
 
-                if (adjustRayCasts && node.attachedPart != null && deltaPosition.sqrMagnitude >= 1e-12f)
+                if (moveAttachedParts && node.attachedPart != null && deltaPosition.sqrMagnitude >= 1e-12f)
                 {
                     if (node.attachedPart == part.parent)
                     {
@@ -477,7 +477,7 @@ namespace PartSculptor
                     part.srfAttachNode.size = ScaledNodeSize(prefabSrfSize, prefabSrfOrientation, totalScale);
                     nodeHistory.RecordStretched("$surface", srf.position);
                     ScaleDebug.Change(part, "attach node", "surface.position", oldPosition, part.srfAttachNode.position); ScaleDebug.Change(part, "attach node", "surface.originalPosition", oldOriginalPosition, part.srfAttachNode.originalPosition); ScaleDebug.Change(part, "attach node", "surface.size", oldSize, part.srfAttachNode.size);
-                    if (adjustRayCasts && part.parent != null && part.srfAttachNode.attachedPart == part.parent)
+                    if (moveAttachedParts && part.parent != null && part.srfAttachNode.attachedPart == part.parent)
                     {
                         parentAdjustment -= deltaPosition;
                     }
@@ -487,7 +487,7 @@ namespace PartSculptor
             // Lateral/surface parts are cached against this part's Unity transform. When
             // this part is resized in the editor, those child attachment points move with
             // it. Compensate them explicitly.
-            if (adjustRayCasts && moveChildren && !foreignUnity)
+            if (moveAttachedParts && moveChildren && !foreignUnity)
             {
                 // Each child's surface node is taken into this part's local space and scaled by
                 // deltaScale. Local (0,1,0.5) with deltaScale (1,2,1) gives a correction of
@@ -542,14 +542,14 @@ namespace PartSculptor
                 // Node positions are saved before the face morph so its own node moves can be
                 // compensated as well.
                 Dictionary<AttachNode, Vector3> beforeFaceMorph = new Dictionary<AttachNode, Vector3>();
-                if (adjustRayCasts)
+                if (moveAttachedParts)
                 {
                     foreach (AttachNode node in part.attachNodes) if (node != null) beforeFaceMorph[node] = node.position;
                     if (part.srfAttachNode != null) beforeFaceMorph[part.srfAttachNode] = part.srfAttachNode.position;
                 }
                 faceMorph.RebaseNodes();
                 faceMorph.Apply(GetMorphFace(0), GetMorphFace(1), false);
-                if (adjustRayCasts)
+                if (moveAttachedParts)
                     foreach (KeyValuePair<AttachNode, Vector3> item in beforeFaceMorph)
                     {
                         if (item.Key == null || item.Key.attachedPart == null) continue;
@@ -562,7 +562,7 @@ namespace PartSculptor
             // Recorded after every node write, including the morph, so the next foreign check
             // compares against the final positions.
             nodeHistory.RecordFinal(part);
-            if (!adjustRayCasts)
+            if (!moveAttachedParts)
             {
                 if (crewScaleChanged) FireEditorShipModified();
                 return;

@@ -169,7 +169,7 @@ namespace PartSculptor
             {
                 float adjustment = modifier.GetModuleCost(nativeCost, sit);
                 if (ScaleDebug.Enabled)
-                    ScaleDebug.Computed(tsModule, part, "cost", "TweakScale modifier", adjustment, "native=" + ScaleDebug.Format((object)nativeCost));
+                    ScaleDebug.Computed(tsModule, part, "cost", "TweakScale modifier", adjustment, "native=" + ScaleDebug.Format(nativeCost));
                 return adjustment;
             }
             catch (Exception ex)
