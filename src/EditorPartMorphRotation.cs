@@ -56,11 +56,11 @@ namespace PartSculptor
         {
             if (child == null || !HighLogic.LoadedSceneIsEditor)
                 return false;
-            // delta receives the angle in degrees and angle receives the rotation axis.
-            turn.ToAngleAxis(out float delta, out Vector3 angle);
+            // The angle is in degrees.
+            turn.ToAngleAxis(out float angle, out Vector3 axis);
             // Rejected: NaN or infinite values, turns over 150 degrees, and a turn that neither
             // moves the anchor nor rotates.
-            if (float.IsNaN(delta) || float.IsInfinity(delta) || float.IsNaN(angle.x) || float.IsNaN(angle.y) || float.IsNaN(angle.z) || delta > 150f || ((newJointAnchor - oldJointAnchor).sqrMagnitude < 1e-12f && delta < 0.0001f))
+            if (float.IsNaN(angle) || float.IsInfinity(angle) || float.IsNaN(axis.x) || float.IsNaN(axis.y) || float.IsNaN(axis.z) || angle > 150f || ((newJointAnchor - oldJointAnchor).sqrMagnitude < 1e-12f && angle < 0.0001f))
                 return false;
             List<Pose> poses = new List<Pose>();
             // The seen set keeps a part reached twice from being captured twice.
@@ -68,7 +68,7 @@ namespace PartSculptor
             if (poses.Count == 0)
                 return false;
             // A near-zero angle or axis skips the rotation but still moves parts with the anchor.
-            bool rotate = delta > 0.0001f && angle.sqrMagnitude > 1e-8f;
+            bool rotate = angle > 0.0001f && axis.sqrMagnitude > 1e-8f;
             foreach (Pose pose in poses)
             {
                 if (pose.Part == null)
@@ -78,7 +78,7 @@ namespace PartSculptor
                 // earlier.
                 pose.Part.transform.rotation = pose.Rotation;
                 if (rotate)
-                    pose.Part.transform.Rotate(angle, delta, Space.World);
+                    pose.Part.transform.Rotate(axis, angle, Space.World);
                 // Example: with an identity turn and the anchor moved from (0,0,0) to (0,1,0), a
                 // part at (1,0,0) lands at (1,1,0).
                 pose.Part.transform.position = newJointAnchor + turn * (pose.Position - oldJointAnchor);

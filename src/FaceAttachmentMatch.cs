@@ -88,7 +88,7 @@ namespace PartSculptor
             out AttachmentFaceShape fitted,
             out double bestError,
             bool allowCloseFit = false,
-            double maxFaceTilt = 2.5)
+            double maxFaceTilt = Settings.DefaultMaxFaceTilt)
         {
             fitted = connectingFace == 0 ? bottom : top;
             bestError = double.MaxValue;
@@ -155,12 +155,12 @@ namespace PartSculptor
                 MorphPoint dPosXPosZ = targetRelative[d];
                 // Each +X/-X pair differs by width * scale, and offsets cancel. Example: width 1
                 // and summed differences of 3 give scale 1.5.
-                double stackedA = (dPosXNegZ.X + dPosXPosZ.X) -
-                                  (dNegXNegZ.X + dNegXPosZ.X);
-                double stackedB = (dNegXPosZ.Z + dPosXPosZ.Z) -
-                                  (dNegXNegZ.Z + dPosXNegZ.Z);
-                double solvedX = stackedA / (2.0 * width);
-                double solvedZ = stackedB / (2.0 * depth);
+                double spanXStacked = (dPosXNegZ.X + dPosXPosZ.X) -
+                                      (dNegXNegZ.X + dNegXPosZ.X);
+                double spanZStacked = (dNegXPosZ.Z + dPosXPosZ.Z) -
+                                      (dNegXNegZ.Z + dPosXNegZ.Z);
+                double solvedX = spanXStacked / (2.0 * width);
+                double solvedZ = spanZStacked / (2.0 * depth);
                 // Rejected outside 0.25..4, matching the face limits.
                 if (!Finite(solvedX) || !Finite(solvedZ) ||
                     solvedX < 0.25 || solvedX > 4.0 ||

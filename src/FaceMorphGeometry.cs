@@ -46,15 +46,15 @@ namespace PartSculptor
             double scaleY,
             double scaleZ)
         {
-            double halfWidth = width * scaleX;
-            double halfDepth = depth * scaleZ;
+            double scaledWidth = width * scaleX;
+            double scaledDepth = depth * scaleZ;
             // A near-zero footprint has no defined slope, so all angles read zero instead of
             // infinity.
-            if (Math.Abs(halfWidth) < 1e-12 || Math.Abs(halfDepth) < 1e-12)
+            if (Math.Abs(scaledWidth) < 1e-12 || Math.Abs(scaledDepth) < 1e-12)
                 return new FaceTiltAngles(0.0, 0.0, 0.0);
 
-            double normalizedX = tiltX * scaleY / halfWidth;
-            double normalizedZ = tiltZ * scaleY / halfDepth;
+            double normalizedX = tiltX * scaleY / scaledWidth;
+            double normalizedZ = tiltZ * scaleY / scaledDepth;
             return new FaceTiltAngles(
                 Math.Atan(normalizedX) * (180.0 / Math.PI),
                 Math.Atan(normalizedZ) * (180.0 / Math.PI),

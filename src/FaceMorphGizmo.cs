@@ -175,11 +175,11 @@ namespace PartSculptor
                 // Rec. 601 luma of the skin's text colour. Light text (luma 0.5 or more, e.g.
                 // white = 1) gets a dark backdrop and dark text gets a light one.
                 bool dark = text.r * 0.299f + text.g * 0.587f + text.b * 0.114f >= 0.5f;
-                Color focused = dark
+                Color backdrop = dark
                     ? new Color(0.13f, 0.15f, 0.18f, 1f)
                     : new Color(0.86f, 0.86f, 0.86f, 1f);
-                focused.a = Mathf.Clamp01(ScaleUserSettings.MorphTipOpacity);
-                GUI.color = focused;
+                backdrop.a = Mathf.Clamp01(ScaleUserSettings.MorphTipOpacity);
+                GUI.color = backdrop;
                 GUI.DrawTexture(bounds, Texture2D.whiteTexture);
                 // Text is drawn at full opacity, so only the backdrop follows the tip opacity
                 // setting.
@@ -201,7 +201,7 @@ namespace PartSculptor
             // A hit is anything within 400 square pixels, a 20 pixel radius. The check always
             // reports true for the whole drag.
             for (int i = 0; i < HandleCount; i++)
-                if (active.visible[i] && (active.screen[i] - mouse).sqrMagnitude <= 20f * HitRadius)
+                if (active.visible[i] && (active.screen[i] - mouse).sqrMagnitude <= HitRadius * HitRadius)
                     return true;
             return false;
         }
@@ -521,19 +521,19 @@ namespace PartSculptor
                 : edge < 2 ? candidate.Width : candidate.Depth;
             // Probes 0.05 toward larger values, or toward smaller ones when already at the upper
             // limit, to learn which screen direction the handle moves in.
-            float delta = Mathf.Clamp(initial + 0.05f, lower, upper);
-            if (Mathf.Abs(delta - initial) < 0.0001f)
-                delta = Mathf.Clamp(initial - 0.05f, lower, upper);
-            if (Mathf.Abs(delta - initial) < 0.0001f) return false;
+            float probeValue = Mathf.Clamp(initial + 0.05f, lower, upper);
+            if (Mathf.Abs(probeValue - initial) < 0.0001f)
+                probeValue = Mathf.Clamp(initial - 0.05f, lower, upper);
+            if (Mathf.Abs(probeValue - initial) < 0.0001f) return false;
 
             Vector2 endpoint = ProjectMidpointParameter(
-                face, edge, candidate, proportional, delta);
+                face, edge, candidate, proportional, probeValue);
             Vector2 direction = endpoint - clickHandleScreen;
             if (direction.sqrMagnitude < 0.01f) return false;
             Vector2 pointer = mouse - clickMouse;
             float value = Mathf.Clamp(
                 (float)(initial + FaceMorphCore.ProjectedHandleParameterDelta(
-                    pointer.x, pointer.y, direction.x, direction.y, delta - initial)),
+                    pointer.x, pointer.y, direction.x, direction.y, probeValue - initial)),
                 lower, upper);
             Vector2 unit = direction.normalized;
             // Up to four Newton steps. The residual is how far the cursor is ahead of the
@@ -542,19 +542,19 @@ namespace PartSculptor
             // divide by.
             for (int step = 0; step < 4; step++)
             {
-                Vector2 screen = ProjectMidpointParameter(
+                Vector2 handleScreen = ProjectMidpointParameter(
                     face, edge, candidate, proportional, value);
-                float position = Vector2.Dot(pointer - (screen - clickHandleScreen), unit);
-                if (Mathf.Abs(position) < 0.05f) break;
+                float residual = Vector2.Dot(pointer - (handleScreen - clickHandleScreen), unit);
+                if (Mathf.Abs(residual) < 0.05f) break;
                 float probe = Mathf.Clamp(value + 0.025f, lower, upper);
                 if (Mathf.Abs(probe - value) < 0.0001f)
                     probe = Mathf.Clamp(value - 0.025f, lower, upper);
                 if (Mathf.Abs(probe - value) < 0.0001f) break;
                 Vector2 probeScreen = ProjectMidpointParameter(
                     face, edge, candidate, proportional, probe);
-                float derivative = Vector2.Dot(probeScreen - screen, unit) / (probe - value);
+                float derivative = Vector2.Dot(probeScreen - handleScreen, unit) / (probe - value);
                 if (Mathf.Abs(derivative) < 0.01f) break;
-                value = Mathf.Clamp(value + position / derivative, lower, upper);
+                value = Mathf.Clamp(value + residual / derivative, lower, upper);
             }
 
             if (proportional)
@@ -643,11 +643,11 @@ namespace PartSculptor
                     // Cursor motion counts only along the handle's projected tilt direction and is
                     // converted to tilt units. Example: 60 pixels along it at 120 pixels per unit
                     // gives 0.5 units. A zero direction makes tilt ignore the mouse.
-                    float angularPixels = Vector2.Dot(mouse - clickMouse, dragTiltScreenUp) /
-                                          dragTiltPixelsPerUnit;
-                    angularPixels *= dragTiltSign;
-                    candidate.TiltX += angularPixels * widthSign / Mathf.Max(0.01f, dragHalfX) * 0.5f;
-                    candidate.TiltZ += angularPixels * depthSign / Mathf.Max(0.01f, dragHalfZ) * 0.5f;
+                    float tiltUnits = Vector2.Dot(mouse - clickMouse, dragTiltScreenUp) /
+                                      dragTiltPixelsPerUnit;
+                    tiltUnits *= dragTiltSign;
+                    candidate.TiltX += tiltUnits * widthSign / Mathf.Max(0.01f, dragHalfX) * 0.5f;
+                    candidate.TiltZ += tiltUnits * depthSign / Mathf.Max(0.01f, dragHalfZ) * 0.5f;
                 }
                 else if (edge >= 0 && !dragLinked && ResizeMidpointFromScreen(
                     face, edge, mouse, ref candidate))
@@ -668,10 +668,10 @@ namespace PartSculptor
                     if (dragRadial || dragLockXZ)
                     {
                         float currentX = widthSign * dragHalfX * candidate.Width;
-                        float currentY = depthSign * dragHalfZ * candidate.Depth;
+                        float currentZ = depthSign * dragHalfZ * candidate.Depth;
                         bool snap = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
                         float factor = (float)FaceMorphCore.RadialScaleFactor(
-                            currentX, currentY, computedDelta.x, computedDelta.z,
+                            currentX, currentZ, computedDelta.x, computedDelta.z,
                             candidate.Width, candidate.Depth,
                             snap ? ScaleUserSettings.MorphSnapIncrement : 0d);
                         candidate.Width *= factor; candidate.Depth *= factor;
@@ -799,8 +799,8 @@ namespace PartSculptor
                         IsParentAttachedFace(face));
                 }
                 // The plane normal is the part's up axis in world space at drag start.
-                Vector3 localNormal = dragLocalToWorld.MultiplyVector(Vector3.up);
-                dragPlane = new Plane(localNormal.normalized, clickWorld);
+                Vector3 worldNormal = dragLocalToWorld.MultiplyVector(Vector3.up);
+                dragPlane = new Plane(worldNormal.normalized, clickWorld);
             }
         }
 

@@ -395,8 +395,8 @@ namespace PartSculptor
         {
             face = -1; NodeRecord record;
             if (!valid || node == null || !nodes.TryGetValue(node, out record)) return false;
-            float yMagnitude = record.orientation.magnitude;
-            if (yMagnitude < 0.01f || Mathf.Abs(record.orientation.y) / yMagnitude < 0.65f) return false;
+            float length = record.orientation.magnitude;
+            if (length < 0.01f || Mathf.Abs(record.orientation.y) / length < 0.65f) return false;
             face = record.orientation.y > 0 ? 1 : 0;
             float expected = face == 0 ? min.y : max.y;
             if (Mathf.Abs(record.position.y - expected) > (max.y - min.y) * 0.2f) { face = -1; return false; }
@@ -461,8 +461,8 @@ namespace PartSculptor
                 n.orientation = FaceMorphMath.TransformNormal(orig.position, orig.orientation, min, max, bottom, top);
                 // Relative height of the node, 0 at the bottom and 1 at the top. For example,
                 // min.y -1, max.y 1 and a node at 0.5 give 0.75. The 0.001 guards zero height.
-                float half = Mathf.Clamp01((orig.position.y - min.y) / Mathf.Max(0.001f, max.y - min.y));
-                float width = Mathf.Lerp(bottom.Width, top.Width, half), depth = Mathf.Lerp(bottom.Depth, top.Depth, half);
+                float relativeHeight = Mathf.Clamp01((orig.position.y - min.y) / Mathf.Max(0.001f, max.y - min.y));
+                float width = Mathf.Lerp(bottom.Width, top.Width, relativeHeight), depth = Mathf.Lerp(bottom.Depth, top.Depth, relativeHeight);
                 n.size = ScaleMath.NodeSizeTier(orig.size, orig.orientation.x, orig.orientation.y, orig.orientation.z, width, 1.0, depth);
                 if (!moveAttachments || n.attachedPart == null) continue;
                 // For the node joined to the parent, the part moves opposite to the node's shift,
@@ -486,8 +486,7 @@ namespace PartSculptor
                 // child is only translated.
                 if (previousDir.sqrMagnitude > 0.000000000001f && currentDir.sqrMagnitude > 0.000000000001f) rotation = Quaternion.FromToRotation(previousDir, currentDir);
                 Vector3 offset = child.transform.position - previousWorld;
-                Quaternion tail = child.transform.rotation;
-                child.transform.rotation = rotation * tail;
+                child.transform.rotation = rotation * child.transform.rotation;
                 child.transform.position = currentWorld + rotation * offset;
             }
         }
