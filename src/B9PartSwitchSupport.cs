@@ -246,15 +246,15 @@ internal sealed class B9PartSwitchSupport
             {
                 continue;
             }
-            List<object> prefabTypes = new List<object>();
+            List<object> prefabSubtypes = new List<object>();
             if (switcherIndex < prefabSwitchers.Count)
             {
-                prefabTypes.AddRange(Subtypes(prefabSwitchers[switcherIndex]));
+                prefabSubtypes.AddRange(Subtypes(prefabSwitchers[switcherIndex]));
             }
             int subtypeIndex = 0;
-            foreach (object type in Subtypes(switcher))
+            foreach (object subtype in Subtypes(switcher))
             {
-                string name = SubtypeName(type);
+                string name = SubtypeName(subtype);
                 if (string.IsNullOrEmpty(name))
                 {
                     // The subtype index advances on every path, so it stays aligned with the
@@ -262,16 +262,16 @@ internal sealed class B9PartSwitchSupport
                     subtypeIndex++;
                     continue;
                 }
-                MemberInfo valueMember = ExponentBinding.FindMember(type.GetType(), "volumeAddedToParent");
+                MemberInfo valueMember = ExponentBinding.FindMember(subtype.GetType(), "volumeAddedToParent");
                 if (valueMember == null)
                 {
                     subtypeIndex++;
                     continue;
                 }
-                double native;
-                try { native = Convert.ToDouble(ExponentBinding.Read(valueMember, type), CultureInfo.InvariantCulture); }
+                double liveValue;
+                try { liveValue = Convert.ToDouble(ExponentBinding.Read(valueMember, subtype), CultureInfo.InvariantCulture); }
                 catch { subtypeIndex++; continue; }
-                if (!FiniteSigned(native))
+                if (!FiniteSigned(liveValue))
                 {
                     subtypeIndex++;
                     continue;
@@ -286,15 +286,15 @@ internal sealed class B9PartSwitchSupport
                 {
                     if (!NativeSubtypeVolume(part, switcherIndex, subtypeIndex, name, out nativeValue))
                     {
-                        if (subtypeIndex < prefabTypes.Count &&
-                            string.Equals(SubtypeName(prefabTypes[subtypeIndex]), name, StringComparison.Ordinal) &&
-                            FiniteSigned(Number(prefabTypes[subtypeIndex], "volumeAddedToParent", double.NaN)))
+                        if (subtypeIndex < prefabSubtypes.Count &&
+                            string.Equals(SubtypeName(prefabSubtypes[subtypeIndex]), name, StringComparison.Ordinal) &&
+                            FiniteSigned(Number(prefabSubtypes[subtypeIndex], "volumeAddedToParent", double.NaN)))
                         {
-                            nativeValue = Number(prefabTypes[subtypeIndex], "volumeAddedToParent");
+                            nativeValue = Number(prefabSubtypes[subtypeIndex], "volumeAddedToParent");
                         }
                         else
                         {
-                            nativeValue = native / (ScaleMath.PositiveFinite(currentStretchVolume) ? currentStretchVolume : 1.0);
+                            nativeValue = liveValue / (ScaleMath.PositiveFinite(currentStretchVolume) ? currentStretchVolume : 1.0);
                         }
                     }
                 }
@@ -307,7 +307,7 @@ internal sealed class B9PartSwitchSupport
                     parentVolumes.Add(new ParentVolumeBinding
                     {
                         Child = switcher,
-                        Subtype = type,
+                        Subtype = subtype,
                         ValueMember = valueMember,
                         ParentId = parentId,
                         Key = key,

@@ -61,16 +61,16 @@ internal sealed class ExponentBinding {
         PropertyInfo property = member as PropertyInfo;
         return property != null ? property.PropertyType : null;
     }
-    internal static bool Number(object obj, out double value) {
+    internal static bool Number(object boxed, out double value) {
         value = 0.0;
         // Enums report their underlying integer TypeCode, so they are excluded before the
         // type-code test.
-        if (obj == null || obj is bool || obj is Enum) return false;
-        TypeCode code = Type.GetTypeCode(obj.GetType());
+        if (boxed == null || boxed is bool || boxed is Enum) return false;
+        TypeCode code = Type.GetTypeCode(boxed.GetType());
         if (code != TypeCode.Single && code != TypeCode.Double && code != TypeCode.Int16 && code != TypeCode.Int32 &&
             code != TypeCode.Int64 && code != TypeCode.UInt16 && code != TypeCode.UInt32 && code != TypeCode.UInt64 &&
             code != TypeCode.Byte && code != TypeCode.SByte && code != TypeCode.Decimal) return false;
-        try { value = Convert.ToDouble(obj, CultureInfo.InvariantCulture); } catch { return false; }
+        try { value = Convert.ToDouble(boxed, CultureInfo.InvariantCulture); } catch { return false; }
         return !double.IsNaN(value) && !double.IsInfinity(value);
     }
     internal static object ConvertNumber(double value, Type type) {
@@ -206,16 +206,16 @@ internal sealed class ExponentBinding {
     internal void CollectScaledValues(List<ScaledValue> values) {
         if (Target == null || Member == null || values == null) return;
         try {
-            object before = Read(Member, Target);
+            object current = Read(Member, Target);
             string context = "exponent " + Exponent.ToString("0.###", CultureInfo.InvariantCulture);
-            if (Vector) values.Add(new ScaledValue("Module fields", Description, NativeVector, before, context));
+            if (Vector) values.Add(new ScaledValue("Module fields", Description, NativeVector, current, context));
             else if (Curve) {
                 if (NativeKeys == null) return;
                 FloatCurve native = new FloatCurve();
                 // The clone keeps the displayed curve from sharing the native array.
                 native.Curve.keys = (Keyframe[])NativeKeys.Clone();
-                values.Add(new ScaledValue("Module curves", Description, native, before, context));
-            } else values.Add(new ScaledValue("Module fields", Description, Native, before, context));
+                values.Add(new ScaledValue("Module curves", Description, native, current, context));
+            } else values.Add(new ScaledValue("Module fields", Description, Native, current, context));
         } catch { }
     }
 

@@ -37,14 +37,14 @@ namespace PartSculptor
             if (source == null) return;
             string value = source.GetValue("name");
             if (!string.IsNullOrEmpty(value)) Selector = value;
-            foreach (ConfigNode.Value node in source.values)
+            foreach (ConfigNode.Value entry in source.values)
             {
-                if (node.name == "name" || string.IsNullOrEmpty(node.name)) continue;
+                if (entry.name == "name" || string.IsNullOrEmpty(entry.name)) continue;
                 // "-ignore" takes a comma list. It is appended without repeats and is never read
                 // as an exponent.
-                if (node.name == "-ignore")
+                if (entry.name == "-ignore")
                 {
-                    foreach (string item in node.value.Split(','))
+                    foreach (string item in entry.value.Split(','))
                     {
                         string trimmed = item.Trim();
                         if (trimmed.Length != 0 && !IgnoreModules.Contains(trimmed)) IgnoreModules.Add(trimmed);
@@ -54,12 +54,12 @@ namespace PartSculptor
                 double exponent;
                 // Values that are not finite invariant-culture numbers are skipped. For example,
                 // "1,5" or "NaN" leaves any earlier exponent for that key in place.
-                if (!double.TryParse(node.value, NumberStyles.Float, CultureInfo.InvariantCulture, out exponent) ||
+                if (!double.TryParse(entry.value, NumberStyles.Float, CultureInfo.InvariantCulture, out exponent) ||
                     double.IsNaN(exponent) || double.IsInfinity(exponent)) continue;
                 // Leading patch operators are stripped from the key, so "@mass" and "%mass" both
                 // store under "mass".
-                string enabled = node.name.TrimStart('!', '@', '%');
-                if (enabled.Length > 0) Fields[enabled] = exponent;
+                string key = entry.name.TrimStart('!', '@', '%');
+                if (key.Length > 0) Fields[key] = exponent;
             }
             foreach (ConfigNode child in source.GetNodes())
                 if (!string.IsNullOrEmpty(child.name)) Child(child.name).Merge(child);
