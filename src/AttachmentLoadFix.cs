@@ -406,15 +406,15 @@ namespace PartSculptor
                     .FindSavedGap("child", destination.id, source.id, parent, out gap);
             // Without a saved gap, the two nodes are made to meet exactly.
             if (!hasGap) gap = UnityEngine.Vector3.zero;
-            UnityEngine.Vector3 expectedSource =
+            UnityEngine.Vector3 actualSource =
                 child.transform.TransformPoint(source.position);
             // This is where the child's node should sit.
             UnityEngine.Vector3 expectedDestination =
                 parent.transform.TransformPoint(destination.position) + gap;
             UnityEngine.Vector3 delta = new UnityEngine.Vector3(
-                (float)ScaleMath.AttachmentCorrection(expectedDestination.x, expectedSource.x),
-                (float)ScaleMath.AttachmentCorrection(expectedDestination.y, expectedSource.y),
-                (float)ScaleMath.AttachmentCorrection(expectedDestination.z, expectedSource.z));
+                (float)ScaleMath.AttachmentCorrection(expectedDestination.x, actualSource.x),
+                (float)ScaleMath.AttachmentCorrection(expectedDestination.y, actualSource.y),
+                (float)ScaleMath.AttachmentCorrection(expectedDestination.z, actualSource.z));
             if (delta.sqrMagnitude < PositionEpsilon * PositionEpsilon) return;
 
             UnityEngine.Vector3 before = child.transform.position;

@@ -217,17 +217,17 @@ namespace PartSculptor
             var tools = EditorLogic.fetch != null ? EditorLogic.fetch.toolsUI : null;
             if (tools != null)
             {
-                ConstructionMode rootMode;
+                ConstructionMode placeMode;
                 // The Place member is found by name: "Place", then "Placement", then any member
                 // containing "place".
-                bool foundMode = Enum.TryParse("Place", true, out rootMode) ||
-                                 Enum.TryParse("Placement", true, out rootMode);
+                bool foundMode = Enum.TryParse("Place", true, out placeMode) ||
+                                 Enum.TryParse("Placement", true, out placeMode);
                 if (!foundMode)
                 {
                     foreach (ConstructionMode mode in Enum.GetValues(typeof(ConstructionMode)))
                         if (mode.ToString().IndexOf("place", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
-                            rootMode = mode; foundMode = true; break;
+                            placeMode = mode; foundMode = true; break;
                         }
                 }
                 if (foundMode) {
@@ -235,7 +235,7 @@ namespace PartSculptor
                     // keeps OnNativeClick and OnNativeToggle from exiting the mode being entered.
                     // The finally clears it even if SetMode throws.
                     switchingToPlace = true;
-                    try { tools.SetMode(rootMode, true); } finally { switchingToPlace = false; }
+                    try { tools.SetMode(placeMode, true); } finally { switchingToPlace = false; }
                 }
             }
             // Read after the switch, so Update treats Place as the baseline and exits only when

@@ -231,10 +231,10 @@ namespace PartSculptor
             double nominal = NominalNodeDiameter(tier);
             if (!PositiveFinite(nominal)) return 0;
 
-            double nominalMagnitude = Math.Sqrt(nx * nx + ny * ny + nz * nz);
+            double normalMagnitude = Math.Sqrt(nx * nx + ny * ny + nz * nz);
             // A zero-length normal is treated as +Y.
-            if (!(nominalMagnitude > 1e-12)) { nx = 0; ny = 1; nz = 0; }
-            else { nx /= nominalMagnitude; ny /= nominalMagnitude; nz /= nominalMagnitude; }
+            if (!(normalMagnitude > 1e-12)) { nx = 0; ny = 1; nz = 0; }
+            else { nx /= normalMagnitude; ny /= normalMagnitude; nz /= normalMagnitude; }
             // Mirrored (negative) scales size the node like positive ones.
             sx = Math.Abs(sx);
             sy = Math.Abs(sy);

@@ -306,7 +306,7 @@ namespace PartSculptor
         protected void Start()
         {
             // Window id for GUILayoutWindow. It must stay fixed for this instance across frames.
-            instanceID = GetInstanceID() ^ 267603;
+            windowId = GetInstanceID() ^ 267603;
             GameEvents.onPartActionUICreate.Add(OnPartActionUICreate);
 
             // toolbarControl is static: the first instance creates the single button, and its
@@ -358,7 +358,7 @@ namespace PartSculptor
         private ModulePartSculptor queuedPresetEditorOwner;
         private bool presetEditorToggleQueued;
         private bool settingsToggleQueued;
-        private int instanceID;
+        private int windowId;
 
         private void Update()
         {
@@ -641,7 +641,7 @@ namespace PartSculptor
             {
                 GUI.skin = ScaleUserSettings.WindowSkin(previous_skin);
                 windowRect = ClickThruBlocker.GUILayoutWindow(
-                    instanceID, windowRect, DrawWindow, "PartSculptor - Vessel Inspector");
+                    windowId, windowRect, DrawWindow, "PartSculptor - Vessel Inspector");
 
                 settingsWindow.Draw();
 
