@@ -2,7 +2,6 @@ using ClickThroughFix;
 using System;
 using System.Globalization;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace PartSculptor
 {

@@ -1,10 +1,7 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Globalization;
-using System.Linq;
-using KSP.UI.Screens;
 using UnityEngine;
 
 namespace PartSculptor

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace PartSculptor
 {

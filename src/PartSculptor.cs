@@ -1,15 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using UnityEngine;
-using KSP.Localization;
-using KSP.UI.Screens;
-using KSP.UI;
-using Experience;
-using Experience.Effects;
-using ToolbarControl_NS;
 
 namespace PartSculptor
 {

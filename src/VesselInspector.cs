@@ -1,5 +1,3 @@
-using ClickThroughFix;
-using UnityEngine;
 
 namespace PartSculptor
 {

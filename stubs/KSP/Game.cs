@@ -286,21 +286,3 @@ namespace KSP.UI.Screens
         public enum AppScenes { NEVER = 0, SPACECENTER = 1, FLIGHT = 2, MAPVIEW = 4, VAB = 8, SPH = 16, TRACKSTATION = 32, ALWAYS = 63 }
     }
 }
-
-namespace KSP.Localization
-{
-    /// <summary>Stand-in for the namespace PartSculptor.cs imports; nothing in it is called.</summary>
-    internal static class Localizer { }
-}
-
-namespace Experience
-{
-    /// <summary>Stand-in for the namespace PartSculptor.cs imports; nothing in it is called.</summary>
-    internal class ExperienceEffect { }
-}
-
-namespace Experience.Effects
-{
-    /// <summary>Stand-in for the namespace PartSculptor.cs imports; nothing in it is called.</summary>
-    internal class Stub { }
-}

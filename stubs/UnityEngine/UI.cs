@@ -129,9 +129,3 @@ namespace UnityEngine.UI
         public bool isOn { get { return on; } set { if (on == value) return; on = value; onValueChanged.Invoke(value); } }
     }
 }
-
-namespace UnityEngine.Profiling.Memory.Experimental
-{
-    /// <summary>Stand-in for the namespace B9PartSwitchSupport.cs imports; nothing in it is called.</summary>
-    internal static class MemoryProfiler { }
-}
