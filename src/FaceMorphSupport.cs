@@ -196,8 +196,8 @@ namespace PartSculptor
                 if (primitive == null) continue;
                 Transform prefab = PrefabTransform(proxy.transform);
                 if (prefab == null) continue;
-                Collider original = primitive is BoxCollider ? (Collider)prefab.GetComponent<BoxCollider>() :
-                                    primitive is SphereCollider ? (Collider)prefab.GetComponent<SphereCollider>() :
+                Collider original = primitive is BoxCollider ? prefab.GetComponent<BoxCollider>() :
+                                    primitive is SphereCollider ? prefab.GetComponent<SphereCollider>() :
                                     prefab.GetComponent<CapsuleCollider>();
                 if (original == null) continue;
                 primitive.enabled = original.enabled;

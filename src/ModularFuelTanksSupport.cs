@@ -311,7 +311,7 @@ namespace PartSculptor
             // Converts the target to whichever numeric type the found overload takes.
             object value = Convert.ChangeType(totalTarget, parameters[0].ParameterType, CultureInfo.InvariantCulture);
             // The two-argument form receives false as its second argument.
-            object[] args = parameters.Length == 2 ? new[] { value, (object)false } : new[] { value };
+            object[] args = parameters.Length == 2 ? new[] { value, false } : new[] { value };
             binding.ChangeTotalVolume.Invoke(binding.Module, args);
             return FuelSwitchMath.Close(ReadVolume(binding.Module, binding.Volume), wanted);
         }
