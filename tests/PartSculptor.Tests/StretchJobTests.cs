@@ -21,6 +21,10 @@ public class StretchJobTests
         Assert.NotNull(RegisterToolbar.Log);
         Assert.Equal(5f, Settings.MaxScale);
         Assert.Equal("On", Session.PawValue(part, "Lock proportions"));
+        // The PAW opens with the axes, and its first button browses the presets.
+        string[] paw = Host.PAW(part).Split('\n');
+        Assert.StartsWith("Scale X (width)", paw[0]);
+        Assert.Equal("[Browse presets]", paw.First(l => l.StartsWith("[")));
     }
 
     [Fact]
